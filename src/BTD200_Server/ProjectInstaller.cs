@@ -1,0 +1,13 @@
+using System.ComponentModel;
+
+namespace UICS_Server_Service
+{
+    [RunInstaller(true)]
+    public partial class ProjectInstaller : System.Configuration.Install.Installer
+    {
+        public ProjectInstaller()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,60 @@
+using System;
+
+namespace BRATEVEL.BTD.Common
+{
+    public class BratevelCRC
+    {
+        private readonly UInt16[] table = new UInt16[256];
+
+        public UInt16 MakeFcs(byte[] data, UInt32 count)
+        {
+            UInt32 i;
+            UInt32 ljFCST;
+            UInt32 fcs = 0xffff;
+
+            for (i = 0; i < count; i++)
+            {
+                ljFCST = fcs;
+
+                byte tDivZeroPrevent;
+
+                tDivZeroPrevent = (byte)((ljFCST >> 8) ^ data[i]);
+                fcs = table[tDivZeroPrevent];
+                fcs ^= (ljFCST << 8) & 0xffff;
+            }
+            return (UInt16)fcs;
+        }
+        // End of MakeFcs
+
+
+        // Precomputed FCS table.
+        public BratevelCRC()
+        {
+            UInt32 i;
+            UInt32 j;
+            UInt32 ljCRC;
+            UInt32 ljData;
+
+            ljData = (UInt32)0;
+            for (i = (UInt32)0; i < (UInt32)256; i++)
+            {
+                ljData = i << 8;
+                ljCRC = 0;
+
+                for (j = (UInt32)0; j < (UInt32)8; j++)
+                {
+                    if (((ljCRC ^ ljData) & 0x8000) != 0)
+                    {
+                        ljCRC = (ljCRC << 1) ^ 0x1021;
+                    }
+                    else
+                    {
+                        ljCRC <<= 1;
+                    }
+                    ljData <<= 1;
+                }
+                table[i] = (ushort)ljCRC;
+            }
+        }
+    }
+}
