@@ -17,7 +17,6 @@ using System.Reflection;
 using BRATEVEL.Common;
 using BRATEVEL.BTD.Common;
 using BRATEVEL.Assembly;
-using BRATEVEL.CSharpCodeTools;
 using BRATEVEL.XMLServerSettings;
 using BRATEVEL.BTD200.Common;
 using BRATEVEL.IPTools;

@@ -11,6 +11,9 @@ namespace BRATEVEL.BTD.Protocol
 {
     public static class SerialFrame
     {
+        public enum eResponse : byte { ACK = Constants.RX_ACK, NAK = Constants.RX_NAK }
+        public enum eOutputStatus : byte { OUTPUTS_ON = 1 }
+
         public static IAnyLogOutput PacketCommentryLogOutput { get; set; }
         public static IAnyLogOutput CommentryLogOutput { get; set; }
         public static IAnyLogOutput ErrorLogOutput { get; set; }
