@@ -1,0 +1,58 @@
+using System.Collections.Generic;
+using System.IO;
+using BRATEVEL.BTD200.Common;
+using BRATEVEL.XMLServerSettings;
+using Xunit;
+
+namespace LW_Server.Tests
+{
+    // Job 1: run as a service under mono-service, stopped by SIGTERM
+    public class ServiceTests
+    {
+        [Fact]
+        public void ServiceStartsWritesItsFilesAndStops()
+        {
+            ServiceHost.Prepare(ServiceHost.NoPortIni + "[Logging]\nWriteAppDebugLogFile=True\n");
+            File.Delete(ServiceHost.SettingsPath);
+
+            using (new ServiceHost())
+            {
+                ServiceHost.WaitFor(() => ServiceHost.Logs("Client App Logs"), "Server Started");
+            }
+
+            string ini = File.ReadAllText(ServiceHost.IniPath);
+            Assert.Contains("BroadcastPeriodSecs=10", ini);
+            Assert.Contains("WriteServiceDebugLogFile=True", ini);
+            Assert.Contains("ServiceDebugLogFileMonthly=True", ini);
+            Assert.Contains("WriteAppDebugLogFile=True", ini);
+            Assert.DoesNotContain("WriteAppDebugLogFile=False", ini);
+
+            var settings = new ClientSetParams(0, 0, "");
+            var network = new NetworkSettings { UserSelectedSubnets = new List<Subnet>() };
+            var users = new List<User>();
+            new XMLServerSettings(ServiceHost.Folder).Read(ref settings, ref network, ref users, out bool missing);
+            Assert.False(missing);
+            Assert.Equal(new object[] { 51.485836, -2.756419, ServiceHost.AdminHash, true, 25267 },
+                new object[] { settings.latitude, settings.longitude, settings.AdminPasswordHash, network.AutoChooseSubnet, network.ConnectionPort });
+
+            string log = ServiceHost.ServiceLog;
+            Assert.Contains("Lightning Works Server Settings.XML missing", log);
+            Assert.True(log.IndexOf("Service Running") < log.IndexOf("Service Stopped"), log);
+        }
+
+        [Fact]
+        public void SettingsFailingTheSchemaStopTheService()
+        {
+            ServiceHost.Prepare();
+            File.WriteAllText(ServiceHost.SettingsPath, File.ReadAllText(ServiceHost.SettingsPath).Replace("<Latitude>50.5<", "<Latitude>north<"));
+
+            using (new ServiceHost())
+            {
+                // OnStop runs; the host, mono-service, stays until it is ended
+                string log = ServiceHost.WaitFor(() => ServiceHost.ServiceLog, "Service Stopped");
+                Assert.Contains("Terminating Service. Bad Xml file.", log);
+                Assert.DoesNotContain("Service Running", log);
+            }
+        }
+    }
+}
