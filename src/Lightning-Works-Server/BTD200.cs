@@ -807,8 +807,8 @@ namespace LW_Server
                 {
                     if (adapteraddressAdaptor.Address.Equals(addressAdaptor))
                     {
-                        IPAddress Network = IPTools.GetNetworkAddress(addressAdaptor, adapteraddressAdaptor.PrefixLength);
-                        IPAddress Network2 = IPTools.GetNetworkAddress(address2, adapteraddressAdaptor.PrefixLength);
+                        IPAddress Network = IPTools.GetNetworkAddress(addressAdaptor, IPTools.GetPrefixLength(adapteraddressAdaptor));
+                        IPAddress Network2 = IPTools.GetNetworkAddress(address2, IPTools.GetPrefixLength(adapteraddressAdaptor));
                         return Network2.Equals(Network);
                     }
                 }
@@ -1292,10 +1292,11 @@ namespace LW_Server
                             {
                                 string localAdd = adapteraddressAdaptor.Address.ToString();
                                 byte[] msg = HandleClient.NetMessageEncode("BTD-200," + localAdd);
-                                IPAddress subnetBroadcastAddress = BroadcastAddress(adapteraddressAdaptor.Address, adapteraddressAdaptor.PrefixLength);
+                                IPAddress subnetBroadcastAddress = BroadcastAddress(adapteraddressAdaptor.Address, IPTools.GetPrefixLength(adapteraddressAdaptor));
                                 try
                                 {
                                     UdpClient udpClient = new UdpClient();
+                                    udpClient.EnableBroadcast = true;
                                     udpClient.Send(msg, msg.Length, new IPEndPoint(subnetBroadcastAddress, subnet.BroadcastPort));
                                 }
                                 catch

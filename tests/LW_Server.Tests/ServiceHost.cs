@@ -29,7 +29,7 @@ namespace LW_Server.Tests
         readonly string lockPath = Path.Combine(Path.GetTempPath(), "LW_Server.test." + Guid.NewGuid() + ".lock");
 
         // Empties the server's folder, then writes the INI text and Settings.xml (through the server's own writer)
-        public static void Prepare(string ini = NoPortIni, IEnumerable<string> subnets = null, List<User> users = null, string adminHash = null)
+        public static void Prepare(string ini = NoPortIni, List<Subnet> subnets = null, List<User> users = null, string adminHash = null)
         {
             if (Directory.Exists(Folder))
             {
@@ -37,9 +37,25 @@ namespace LW_Server.Tests
             }
             Directory.CreateDirectory(Folder);
             File.WriteAllText(IniPath, ini);
-            var subnetList = (subnets ?? new[] { "127.0.0.1" }).Select(a => new Subnet { IPAddress = IPAddress.Parse(a) }).ToList();
-            new XMLServerSettings(Folder).Write(new ClientSetParams(50.5, -1.25, adminHash ?? AdminHash),
-                new NetworkSettings(false, false, false, 25267, 25267, subnetList), users ?? new List<User>());
+            WriteSettings(subnets ?? new List<Subnet> { Net("127.0.0.1") }, users ?? new List<User>(), adminHash ?? AdminHash);
+        }
+
+        public static void WriteSettings(List<Subnet> subnets, List<User> users, string adminHash)
+        {
+            new XMLServerSettings(Folder).Write(new ClientSetParams(50.5, -1.25, adminHash),
+                new NetworkSettings(false, false, false, 25267, 25267, subnets), users);
+        }
+
+        public static Subnet Net(string address) => new Subnet { IPAddress = IPAddress.Parse(address) };
+
+        public static ClientSetParams ReadSettings(out NetworkSettings network, out List<User> users)
+        {
+            var settings = new ClientSetParams(0, 0, "");
+            network = new NetworkSettings { UserSelectedSubnets = new List<Subnet>() };
+            users = new List<User>();
+            new XMLServerSettings(Folder).Read(ref settings, ref network, ref users, out bool missing);
+            Assert.False(missing);
+            return settings;
         }
 
         public ServiceHost(bool modemLines = false)

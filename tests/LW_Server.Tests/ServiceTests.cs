@@ -1,6 +1,4 @@
-using System.Collections.Generic;
 using System.IO;
-using BRATEVEL.BTD200.Common;
 using BRATEVEL.XMLServerSettings;
 using Xunit;
 
@@ -27,11 +25,7 @@ namespace LW_Server.Tests
             Assert.Contains("WriteAppDebugLogFile=True", ini);
             Assert.DoesNotContain("WriteAppDebugLogFile=False", ini);
 
-            var settings = new ClientSetParams(0, 0, "");
-            var network = new NetworkSettings { UserSelectedSubnets = new List<Subnet>() };
-            var users = new List<User>();
-            new XMLServerSettings(ServiceHost.Folder).Read(ref settings, ref network, ref users, out bool missing);
-            Assert.False(missing);
+            ClientSetParams settings = ServiceHost.ReadSettings(out NetworkSettings network, out _);
             Assert.Equal(new object[] { 51.485836, -2.756419, ServiceHost.AdminHash, true, 25267 },
                 new object[] { settings.latitude, settings.longitude, settings.AdminPasswordHash, network.AutoChooseSubnet, network.ConnectionPort });
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 
 namespace BRATEVEL.IPTools
@@ -108,6 +109,24 @@ namespace BRATEVEL.IPTools
                 return false;
             }
             throw new NotSupportedException("Only InterNetwork address families are supported.");
+        }
+
+        // Prefix length of an adapter address: from the IPv4 mask for IPv4 (Mono does not give PrefixLength there)
+        public static int GetPrefixLength(UnicastIPAddressInformation unicastAddress)
+        {
+            if (unicastAddress.Address.AddressFamily == AddressFamily.InterNetwork)
+            {
+                int prefixBits = 0;
+                foreach (byte maskByte in unicastAddress.IPv4Mask.GetAddressBytes())
+                {
+                    for (int bit = 0x80; (maskByte & bit) != 0; bit >>= 1)
+                    {
+                        prefixBits++;
+                    }
+                }
+                return prefixBits;
+            }
+            return unicastAddress.PrefixLength;
         }
 
         public static IPAddress GetNetworkAddress(IPAddress iPAddress, int prefixBits)
