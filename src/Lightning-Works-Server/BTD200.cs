@@ -214,6 +214,9 @@ namespace LW_Server
                 // Initialize shared variables
                 InitBTDConfig();
 
+                // Migrate the earlier version's settings (btdConfig.xml) over the defaults
+                CheckDataPathsMove();
+
                 // Read the Xml settings and setup ClientSetparams for the comport, broadcast and passwords, users
                 if ((XMLReadServerSettings() == false))
                 {
