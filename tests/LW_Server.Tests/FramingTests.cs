@@ -51,7 +51,7 @@ namespace LW_Server.Tests
             Assert.Equal(new[] { "DISCONNECT" }, Decode(reader, Bytes("junk$").Concat(HandleClient.NetMessageEncode("DISCONNECT")).ToArray()));
         }
 
-        static byte[] Frame(int commandId, int control, params byte[] parameters)
+        internal static byte[] Frame(int commandId, int control, params byte[] parameters)
         {
             byte[] frame = new byte[parameters.Length + 10];
             frame[0] = frame[1] = 0xFF;

@@ -70,7 +70,7 @@ namespace LW_Server.Tests
         }
 
         // The next message; null when the server closed the connection or nothing came in time
-        public string Next(int seconds = 10)
+        public string Next(double seconds = 10)
         {
             DateTime end = DateTime.UtcNow.AddSeconds(seconds);
             while (received.Count == 0)
