@@ -37,7 +37,7 @@
 static const char *linkPath;
 static int master = -1;
 static int connected = 0;       /* the server accepted our connect (51) */
-static int unanswered = 0;      /* our commands without a reply since the last one answered */
+static time_t lastReply;        /* when the server last answered one of our commands */
 static int seqNo = 0;
 static int dataId = 0;
 static int opMode = 0;
@@ -102,10 +102,6 @@ static void sendCommand(int commandId, const uint8_t *params, int n)
 {
     sendFrame(commandId, DETECTOR_BITS | seqNo, params, n);
     seqNo = (seqNo + 1) % 64;
-    if (commandId != 0x2100 && ++unanswered > 3 && connected) {
-        printf("No replies from the server: connecting again\n");
-        connected = 0;
-    }
 }
 
 static void put16(uint8_t *p, int v) { p[0] = (uint8_t)v; p[1] = (uint8_t)(v >> 8); }
@@ -287,7 +283,7 @@ static void frameReceived(const uint8_t *f, int len)
     if ((f[7] & 0xc0) == SERVER_BITS) {
         serverCommand(id, f[7] & 0x3f, f + 8, len - 10);
     } else {
-        unanswered = 0;
+        lastReply = time(NULL);
         if (id == 51 && !connected) { connected = 1; printf("Connected to the server\n"); }
     }
 }
@@ -347,6 +343,7 @@ int main(int argc, char **argv)
         time_t now = time(NULL);
         if (!connected && now - lastConnect >= 3) { sendCommand(0x2100, buf, 0); lastConnect = now; }
         if (connected && now - lastHeartbeat >= 5) { sendCommand(0x100, buf, 0); lastHeartbeat = now; }
+        if (connected && now - lastReply > 20) { printf("No replies from the server: connecting again\n"); connected = 0; }
 
         struct pollfd fds[2] = { { master, POLLIN, 0 }, { stdinOpen ? 0 : -1, POLLIN, 0 } };
         if (poll(fds, 2, 100) <= 0) continue;
