@@ -5,8 +5,6 @@ using BRATEVEL.BTD.Protocol;
 using LW_Server;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace LW_Server.Tests
 {
     // The two framings every job rests on: client messages over TCP and serial frames from the BTD-200

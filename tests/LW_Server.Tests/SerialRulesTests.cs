@@ -72,6 +72,7 @@ namespace LW_Server.Tests
 
         public void Dispose()
         {
+            SerialComs.Shutdown();
             BTD200.StopClientsRunning();
             BTD200.clients.Clear();
             client.Dispose();
