@@ -275,11 +275,11 @@ namespace LW_Server
                 {
                     if (_xMLSettingsMigrated)
                     {
-                        BTD200.ServiceDebugLogFile.WriteLine("Configuration file migrated to new name and format: btdConfig.xml -> " + BRATEVEL.XMLServerSettings.XMLServerSettings.XMLFilePath(ServerExtraFilesFolderPath()));
+                        BTD200.ServiceDebugLogFile?.WriteLine("Configuration file migrated to new name and format: btdConfig.xml -> " + BRATEVEL.XMLServerSettings.XMLServerSettings.XMLFilePath(ServerExtraFilesFolderPath()));
                     }
                     else
                     {
-                        BTD200.ServiceDebugLogFile.WriteLine("Configuration file Lightning Works Server Settings.XML missing. New file set to defaults");
+                        BTD200.ServiceDebugLogFile?.WriteLine("Configuration file Lightning Works Server Settings.XML missing. New file set to defaults");
                     }
                     // config file does not exit. Just assigning defaults is fine.
                 }
@@ -366,7 +366,7 @@ namespace LW_Server
                 xmlServerSettings.Read(ref clientSetParams, ref networkSettings, ref tempUsers, out fileNotFound);
                 if (fileNotFound)
                 {
-                    ServiceDebugLogFile.WriteLine("Configuration file Lightning Works Server Settings.XML missing. New file set to defaults");
+                    ServiceDebugLogFile?.WriteLine("Configuration file Lightning Works Server Settings.XML missing. New file set to defaults");
                 }
             }
             catch (Exception ex)

@@ -70,7 +70,7 @@ namespace LW_Server.Tests
                 start.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(Bin, "libmodemlines.so");
             }
             host = Process.Start(start);
-            WaitFor(() => ServiceLog, "Service Running|Terminating Service");
+            WaitFor(() => ServiceLog + Logs("Client App Logs"), "Service Running|Terminating Service|Server Started");
         }
 
         public static string Logs(string folder)
