@@ -195,7 +195,7 @@ namespace LW_Server.Tests
         }
 
         [Fact]
-        public void ModuleInfoSetClientsAndDisconnectAnswerWhileBadCommandsAreIgnored()
+        public void ModuleInfoAndDisconnectAnswerWhileBadCommandsAreIgnored()
         {
             ServiceHost.Prepare();
             using (new ServiceHost())
