@@ -145,11 +145,9 @@ int GetPrivateProfileString(const char *section, const char *key, const char *de
     }
     char found[4096];
     snprintf(found, sizeof found, "%s", deflt ? deflt : "");
-    if ((at = find_section(&ini, section, &end)) >= 0 && find_key(&ini, at + 1, end, key, &value) >= 0) {
+    if ((at = find_section(&ini, section, &end)) >= 0 && find_key(&ini, at + 1, end, key, &value) >= 0)
         snprintf(found, sizeof found, "%s", value);
-        memmove(found, trim(found), strlen(trim(found)) + 1);
-    }
-    snprintf(out, size, "%s", found);
+    snprintf(out, size, "%s", trim(found));
     ini_free(&ini);
     return (int)strlen(out);
 }
@@ -171,13 +169,13 @@ int WritePrivateProfileString(const char *section, const char *key, const char *
         if (value == NULL) {
             if (k >= 0) ini_remove(&ini, k);
         } else {
-            snprintf(line, sizeof line, "%s=%s", key, value);
             if (k >= 0) {
                 /* the key keeps the name it has in the file */
                 snprintf(line, sizeof line, "%.*s=%s", (int)(strchr(ini.line[k], '=') - ini.line[k]), ini.line[k], value);
                 free(ini.line[k]);
                 ini.line[k] = strdup(line);
             } else {
+                snprintf(line, sizeof line, "%s=%s", key, value);
                 if (at < 0) {
                     char header[4096];
                     snprintf(header, sizeof header, "[%s]", section);
