@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Text;
 using Xunit;
 
 namespace LW_Server.Tests
@@ -97,7 +98,9 @@ namespace LW_Server.Tests
                 detector.Type("modinfo 3");
                 ServiceHost.WaitFor(() => detector.Log, "RX 0032");
                 byte[] version = BTD200.GetServerVersionBytes();
-                Assert.Matches("RX 0032 ctl [0-3][0-9A-F] len 81: FF-FF-51-00-02-32-00-[0-3][0-9A-F]-01-" + BitConverter.ToString(version) + "-", detector.Log);
+                byte[] built = Encoding.ASCII.GetBytes(BTD200.GetServerBuildDate());
+                Assert.Matches("RX 0032 ctl [0-3][0-9A-F] len 81: FF-FF-51-00-02-32-00-[0-3][0-9A-F]-01-" + BitConverter.ToString(version) + "-"
+                    + BitConverter.ToString(built, 0, 10) + "-00-00-" + BitConverter.ToString(built, 11, 9) + "-", detector.Log);
                 ServiceHost.WaitFor(() => detector.Log, "-00-1D-15-04-");
             });
         }
