@@ -1,4 +1,5 @@
 using System.IO;
+using BRATEVEL.Common;
 using BRATEVEL.XMLServerSettings;
 using Xunit;
 
@@ -32,6 +33,18 @@ namespace LW_Server.Tests
             string log = ServiceHost.ServiceLog;
             Assert.Contains("Lightning Works Server Settings.XML missing", log);
             Assert.True(log.IndexOf("Service Running") < log.IndexOf("Service Stopped"), log);
+        }
+
+        [Fact]
+        public void IniReadsBackNegativeNumbers()
+        {
+            ServiceHost.Prepare();
+            var ini = new IniFile(ServiceHost.IniPath);
+            ini.WriteInt("Test", "Int", -5);
+            ini.WriteLong("Test", "Long", -6000000000);
+
+            Assert.Equal(new long[] { -5, -5, -6000000000 },
+                new long[] { ini.ReadInt("Test", "Int", 1, false), ini.ReadIntHex("Test", "Int", 1, false), ini.ReadLong("Test", "Long", 1, false) });
         }
 
         [Fact]

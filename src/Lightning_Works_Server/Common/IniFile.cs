@@ -242,7 +242,7 @@ namespace BRATEVEL.Common
                 }
             }
             // Try to parse as decimal
-            if (int.TryParse(S, System.Globalization.NumberStyles.None, CultureInfo.InvariantCulture, out int DEC_Value))
+            if (int.TryParse(S, System.Globalization.NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out int DEC_Value))
             {
                 return DEC_Value;
             }
@@ -270,7 +270,7 @@ namespace BRATEVEL.Common
                 }
             }
             // Try to parse as decimal
-            if (int.TryParse(S, System.Globalization.NumberStyles.None, CultureInfo.InvariantCulture, out int DEC_Value))
+            if (int.TryParse(S, System.Globalization.NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out int DEC_Value))
             {
                 return DEC_Value;
             }
@@ -300,7 +300,7 @@ namespace BRATEVEL.Common
             }
 
             // Parse as decimal
-            return long.TryParse(S, System.Globalization.NumberStyles.None, CultureInfo.InvariantCulture, out long DEC_Value) ? DEC_Value : Default;
+            return long.TryParse(S, System.Globalization.NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out long DEC_Value) ? DEC_Value : Default;
         }
 
         // Write int64 as decimal

@@ -48,7 +48,8 @@ namespace BRATEVEL.IPTools
                 }
                 for (var i = 0; i <= length - 1; i++)
                 {
-                    if (mask2[i] != mask1[i])
+                    // BitArray holds each byte lowest bit first: i ^ 7 is the i-th bit from the most significant
+                    if (mask2[i ^ 7] != mask1[i ^ 7])
                     {
                         return false;
                     }
