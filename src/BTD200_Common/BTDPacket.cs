@@ -165,10 +165,10 @@ namespace BTD200BinaryInterface
         public byte[] UnknownPacketTrim(byte[] FrameBytes)
         {
             var IncomingL = FrameBytes.Length - 7;
-            byte[] OutPacket = new byte[FrameBytes.Length];
+            byte[] OutPacket = new byte[FrameBytes.Length - 5];
             int j = 0;
             for (var i = 0; i < IncomingL; i++)
-                OutPacket[j++] = FrameBytes[i];
+                OutPacket[j++] = FrameBytes[i + 5];  // after the 5 header bytes
             OutPacket[j++] = FrameBytes[FrameBytes.Length - 2];
             OutPacket[j++] = FrameBytes[FrameBytes.Length - 1];
             return OutPacket;

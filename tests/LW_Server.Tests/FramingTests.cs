@@ -97,5 +97,13 @@ namespace LW_Server.Tests
 
             Assert.Equal(new[] { heartbeat }, Frames(bad.Concat(heartbeat).ToArray()));
         }
+
+        [Fact]
+        public void TrimmedFrameLosesItsHeaderAndKeepsItsCrcLast()
+        {
+            byte[] status = Frame(0x200, 0x05, 1, 2, 3);
+
+            Assert.Equal(status.Skip(5).ToArray(), new BTDPacket().PacketTrim(status));
+        }
     }
 }

@@ -211,5 +211,30 @@ namespace LW_Server.Tests
             Assert.Single(sent.Take(4).Distinct());
             Assert.StartsWith("FF-FF-0A-00-02-34-00-40-", sent.Last());     // the protocol connect again
         }
+
+        [Fact]
+        public void WithoutTheConnectProtocolACommandPastTheSequenceWrapIsStillResent()
+        {
+            SerProtocol.NoProtocolConnection = true;
+            try
+            {
+                SerProtocol.TxCmdDisconnect();
+                for (int seq = 0; seq < 63; seq++)
+                {
+                    TxMessageSend.SendCommandFromUICS(12, new byte[0]);
+                    Receive(0x900, 0x40 | seq, 0, 0, 12, 1, 1, 26);     // its date-time reply
+                }
+                TxMessageSend.SendCommandFromUICS(12, new byte[0]);     // sequence 63, the last before 0
+                System.Threading.Thread.Sleep(3100);
+                frames.Clear();
+                SerProtocol.TxCmdResendCheck();
+
+                Assert.StartsWith("FF-FF-0A-00-02-0C-00-7F-", Assert.Single(frames.Sent()));
+            }
+            finally
+            {
+                SerProtocol.NoProtocolConnection = false;
+            }
+        }
     }
 }

@@ -207,12 +207,6 @@ namespace BTD200BinaryInterface
 
         private static void TxCmdMarkCommandRepliedTo(int messageSeqNo)
             {
-            if (NoProtocolConnection)
-                {
-                txCmdsActive[messageSeqNo] = false;
-                return;
-                }
-
             txCmdsActive[messageSeqNo] = false;
 
             //  If oldest sequence number is free - move it up to the next active command

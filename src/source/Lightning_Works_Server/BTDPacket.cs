@@ -218,7 +218,7 @@ namespace BRATEVEL.BTD.Protocol
 
         public byte[] UnknownPacketTrim(byte[] FrameBytes)
         {
-            int         TNewLen     = FrameBytes.Length;
+            int         TNewLen     = FrameBytes.Length - 5;
             byte[]      NewFrame;
 
             unchecked
@@ -232,7 +232,7 @@ namespace BRATEVEL.BTD.Protocol
 
                 for (i = 0; i < TOldLen; i++)
                 {
-                    NewFrame[Down++]   = FrameBytes[i];
+                    NewFrame[Down++]   = FrameBytes[i + 5];  // after the 5 header bytes
                 }
 
                 NewFrame[Down++]   = FrameBytes[FrameBytes.Length - 2];

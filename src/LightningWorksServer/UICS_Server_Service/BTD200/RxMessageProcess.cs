@@ -570,7 +570,7 @@ namespace BTD200BinaryInterface
                     eepromValue = ((Int32)(tempBytes[10] + ( tempBytes[11] << 8) + ( tempBytes[12] << 16) + ( tempBytes[13]<< 24))).ToString(Invariant);
                     break;
                 case 6: //float
-                    eepromValue = ((float)(tempBytes[10] + (tempBytes[11] << 8) + (tempBytes[12] << 16) + (tempBytes[13] << 24))).ToString(Invariant);
+                    eepromValue = BitConverter.ToSingle(tempBytes, 10).ToString(Invariant);
                     break;
 
             }

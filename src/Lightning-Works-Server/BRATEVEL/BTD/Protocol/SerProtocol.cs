@@ -221,11 +221,6 @@ namespace BRATEVEL.BTD.Protocol
 
         private static void TxCmdMarkCommandRepliedTo(int messageSeqNo)
         {
-            if (NoProtocolConnection)
-            {
-                txCmdsActive[messageSeqNo] = false;
-                return;
-            }
             txCmdsActive[messageSeqNo] = false;
             while (txCmdsOldestSeqNo != txCmdsNextMessageSeqNo && !txCmdsActive[txCmdsOldestSeqNo])
             {
