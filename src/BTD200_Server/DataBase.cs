@@ -3,6 +3,7 @@ using System;
 using System.Configuration.Install;
 using System.Globalization;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Linq;
 using System.Data.SQLite;
 using System.Net.Sockets;
@@ -68,8 +69,9 @@ namespace UICS_Server_Service
                 dbConnection.Open();
                 return true;
             }
-            catch
+            catch (Exception ex)
             {
+                RunAsApp.WriteLine("Database open failed: " + ex.Message);
                 return false;
             }
         }
@@ -100,6 +102,7 @@ namespace UICS_Server_Service
         /// </summary>
         /// <param name="msg"></param>
         /// <param name="timeStamp"></param>
+        [MethodImpl(MethodImplOptions.Synchronized)]   // one connection for the serial and the client threads
         public void Insert_Command(string msg, DateTime timeStamp)
         {
             try
@@ -116,9 +119,10 @@ namespace UICS_Server_Service
                     Close_DB();
                 }
             }
-            catch
+            catch (Exception ex)
             {
-
+                RunAsApp.WriteLine("Database insert failed: " + ex.Message);
+                Close_DB();
             }
         }
 
@@ -127,6 +131,7 @@ namespace UICS_Server_Service
         /// </summary>
         /// <param name="startTime"></param>
         /// <param name="endTime"></param>
+        [MethodImpl(MethodImplOptions.Synchronized)]   // one connection for the serial and the client threads
         public string Read_DB(DateTime startTime, DateTime endTime)
         {
             try
@@ -136,12 +141,12 @@ namespace UICS_Server_Service
                 if (Open_DB())
                 {
                     //defines the select command on the database connection
-                    SQLiteCommand command = new SQLiteCommand("SELECT * FROM `btdData` WHERE(timestamp BETWEEN @startTime AND @endTime)", dbConnection);
+                    using SQLiteCommand command = new SQLiteCommand("SELECT * FROM `btdData` WHERE(timestamp BETWEEN @startTime AND @endTime)", dbConnection);
                     command.Parameters.AddWithValue("@startTime", startTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
                     command.Parameters.AddWithValue("@endTime", endTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
 
                     //instances an SQL reader
-                    var reader = command.ExecuteReader();
+                    using var reader = command.ExecuteReader();
                     while (reader.Read())
                     {
                         readData = readData + DatesToSortableFormat(reader["message"].ToString()) + "%";
@@ -154,6 +159,7 @@ namespace UICS_Server_Service
             }
             catch
             {
+                Close_DB();
                 return "";
             }
         }

@@ -2,6 +2,7 @@ using System;
 using System.Data.SQLite;
 using System.Globalization;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 
 namespace LW_Server
@@ -76,6 +77,7 @@ namespace LW_Server
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]   // one connection for the serial and the client threads
         public void Insert_Command(string msg, DateTime timeStamp)
         {          
             try
@@ -92,9 +94,11 @@ namespace LW_Server
             catch (Exception ex)
             {
                 LogError(ex, "DBInsert");
+                Close_DB();
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]   // one connection for the serial and the client threads
         public string Read_DB(DateTime startTime, DateTime endTime)
         {
             string logContent = "";
@@ -102,10 +106,10 @@ namespace LW_Server
             {
                 if (Open_DB())
                 {
-                    SQLiteCommand readCommand = new SQLiteCommand("SELECT * FROM `btdData` WHERE(timestamp BETWEEN @startTime AND @endTime)", dbConnection);
+                    using SQLiteCommand readCommand = new SQLiteCommand("SELECT * FROM `btdData` WHERE(timestamp BETWEEN @startTime AND @endTime)", dbConnection);
                     readCommand.Parameters.AddWithValue("@startTime", startTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
                     readCommand.Parameters.AddWithValue("@endTime", endTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
-                    SQLiteDataReader DBReader = readCommand.ExecuteReader();
+                    using SQLiteDataReader DBReader = readCommand.ExecuteReader();
 
                     while (DBReader.Read())
                     {
@@ -118,6 +122,7 @@ namespace LW_Server
             catch (Exception ex)
             {
                 LogError(ex, "DBRead");
+                Close_DB();
                 return "";
             }
         }
