@@ -298,9 +298,25 @@ namespace UICS_Server_Service
                 //it was consecutive strings sent very quickly
 
                 NetworkStream stream = clientSocket.GetStream();
-                stream.Read(new_bytes, 0, new_bytes.Length);
+                stream.ReadTimeout = 5000;  // a peer that sends nothing does not hold up the next connections
+                try
+                {
+                    stream.Read(new_bytes, 0, new_bytes.Length);
+                    stream.ReadTimeout = Timeout.Infinite;
+                }
+                catch (IOException)
+                {
+                    clientSocket.Close();
+                    continue;
+                }
 
                 data = System.Text.Encoding.ASCII.GetString(new_bytes);
+                if (data.IndexOf("$") < 0)
+                {
+                    // not a whole request
+                    clientSocket.Close();
+                    continue;
+                }
                 data = data.Substring(0, data.IndexOf("$"));
                 {
                     if (data.Contains("BTD-200_Client") || data.Contains("BTD-200_CLIENT"))

@@ -66,7 +66,7 @@ namespace UICS_Server_Service
 
                     if (requestCount == 0)
                     {
-                        System.Threading.Thread.Sleep(100);
+                        run = false;    // the client closed the connection
                         continue;
                     }
 

@@ -276,7 +276,7 @@ namespace LW_Server
                     }
                     else
                     {
-                        Thread.Sleep(100);
+                        run = false;    // the client closed the connection
                     }
                 }
                 catch (IOException crap)

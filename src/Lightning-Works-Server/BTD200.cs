@@ -697,7 +697,9 @@ namespace LW_Server
             {
                 byte[] buffer = new byte[10025];
                 NetworkStream networkStream = socket.GetStream();
+                networkStream.ReadTimeout = 5000;   // a peer that sends nothing does not hold up the next connections
                 int bytesRead = networkStream.Read(buffer, 0, buffer.Length);
+                networkStream.ReadTimeout = Timeout.Infinite;
 
                 // Decode the message
                 HandleClient handleClient = new HandleClient();

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SQLite;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using BRATEVEL.BTD.Common;
@@ -67,14 +69,25 @@ namespace LW_Server.Tests
         }
 
         [Fact]
+        public void IPv6SubnetIsComparedFromItsTopBit()
+        {
+            Assert.True(BRATEVEL.IPTools.IPTools.IsInSubnet("2001:db8:0:5::1", "2001:db8::/60"));
+            Assert.False(BRATEVEL.IPTools.IPTools.IsInSubnet("2001:db8:0:10::1", "2001:db8::/60"));
+        }
+
+        [Fact]
         public void ClientIsAcceptedAndGetsTheConfiguration()
         {
             ServiceHost.Prepare();
             using (new ServiceHost())
+            using (var silent = new TestClient())     // a peer that sends nothing holds up no one
             using (TestClient client = TestClient.Connect(out string reply))
             {
                 Assert.Equal("CONNECT-ACCEPT", reply);
                 Assert.StartsWith("BTD-CONFIG,False,800,1600,3500,,50.5,-1.25,", client.Next());
+                Assert.True(silent.IsClosed());
+                System.Threading.Thread.Sleep(6000);    // a client that is quiet a while stays connected
+                client.Sync();
             }
         }
 
@@ -111,6 +124,14 @@ namespace LW_Server.Tests
                 {
                     Assert.Equal(new[] { "CONNECT-ACCEPT", "CONNECT-REJECT,MAX-CLIENTS", "CONNECT-ACCEPT", "CONNECT-REJECT,MAX-CLIENTS" },
                         new[] { again, other, messenger, otherMessenger });
+                }
+
+                // Clients that close without DISCONNECT give their place up
+                first.Dispose();
+                System.Threading.Thread.Sleep(1000);
+                using (TestClient.Connect(out string afterClose, "two"))
+                {
+                    Assert.Equal("CONNECT-ACCEPT", afterClose);
                 }
             }
         }
@@ -217,8 +238,31 @@ namespace LW_Server.Tests
         public void ReadReturnsTheStoredRowsOfTheWindow()
         {
             ServiceHost.Prepare();
+            BTD200.ClientAppTxRxLogOutput = new ClientAppLogOutput(null, true, false);     // where the service's DataBase logs its errors
             var dataBase = new DataBase();
             dataBase.Start_DataBase();
+
+            // Reads beside the stores, as clients make them while the detector's messages come in, lose no store
+            bool storing = true;
+            var reads = new System.Threading.Thread(() => { while (storing) dataBase.Read_DB(new DateTime(2026, 11, 1), new DateTime(2026, 11, 2)); });
+            reads.Start();
+            for (int second = 0; second < 100; second++)
+            {
+                dataBase.Insert_Command("HEARTBEAT", new DateTime(2026, 11, 1, 0, 0, 0).AddSeconds(second));
+            }
+            storing = false;
+            reads.Join();
+            Assert.Equal(100, dataBase.Read_DB(new DateTime(2026, 11, 1), new DateTime(2026, 11, 2)).Split('%').Length - 1);
+
+            // While another program holds the file, a store and a read fail; the ones after it still work
+            using (var other = new SQLiteConnection("Data Source=" + Path.Combine(ServiceHost.Folder, "btd200.sqlite")))
+            {
+                other.Open();
+                new SQLiteCommand("BEGIN EXCLUSIVE", other).ExecuteNonQuery();
+                dataBase.Insert_Command("STATUS:,0,01/12/26,09:30:00,7", new DateTime(2026, 12, 1, 9, 30, 0));
+                Assert.Equal("", dataBase.Read_DB(new DateTime(2026, 12, 1), new DateTime(2026, 12, 2)));
+                new SQLiteCommand("ROLLBACK", other).ExecuteNonQuery();
+            }
             dataBase.Insert_Command("STATUS:,1,01/12/26,10:00:00,7", new DateTime(2026, 12, 1, 10, 0, 0));
             dataBase.Insert_Command("FDATA:,2,2026-12-01,11:30:00,3", new DateTime(2026, 12, 1, 11, 30, 0));
             dataBase.Insert_Command("STATUS:,3,02/12/26,09:00:00,7", new DateTime(2026, 12, 2, 9, 0, 0));
