@@ -311,13 +311,14 @@ namespace UICS_Server_Service
                 }
 
                 data = System.Text.Encoding.ASCII.GetString(new_bytes);
-                if (data.IndexOf("$") < 0)
+                int endMarker = data.IndexOf("$");
+                if (endMarker < 0)
                 {
                     // not a whole request
                     clientSocket.Close();
                     continue;
                 }
-                data = data.Substring(0, data.IndexOf("$"));
+                data = data.Substring(0, endMarker);
                 {
                     if (data.Contains("BTD-200_Client") || data.Contains("BTD-200_CLIENT"))
                     {
