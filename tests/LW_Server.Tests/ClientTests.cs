@@ -243,14 +243,14 @@ namespace LW_Server.Tests
             dataBase.Start_DataBase();
 
             // Reads beside the stores, as clients make them while the detector's messages come in, lose no store
-            bool storing = true;
-            var reads = new System.Threading.Thread(() => { while (storing) dataBase.Read_DB(new DateTime(2026, 11, 1), new DateTime(2026, 11, 2)); });
+            var stored = new System.Threading.ManualResetEventSlim();
+            var reads = new System.Threading.Thread(() => { while (!stored.IsSet) dataBase.Read_DB(new DateTime(2026, 11, 1), new DateTime(2026, 11, 2)); });
             reads.Start();
             for (int second = 0; second < 100; second++)
             {
                 dataBase.Insert_Command("HEARTBEAT", new DateTime(2026, 11, 1, 0, 0, 0).AddSeconds(second));
             }
-            storing = false;
+            stored.Set();
             reads.Join();
             Assert.Equal(100, dataBase.Read_DB(new DateTime(2026, 11, 1), new DateTime(2026, 11, 2)).Split('%').Length - 1);
 
