@@ -11,7 +11,7 @@ using Xunit;
 
 namespace LW_Server.Tests
 {
-    // Jobs 3, 4, 5, 7 and 8: discovery, connection, client commands, data store and kept settings,
+    // Discovery, connection, client commands, data store and kept settings,
     // through the service under mono-service on this namespace's loopback
     public class ClientTests
     {

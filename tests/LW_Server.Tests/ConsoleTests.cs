@@ -7,7 +7,7 @@ using Xunit;
 
 namespace LW_Server.Tests
 {
-    // Job 2: console mode, StartWaitConsoleStop reading typed commands as examples/ConsoleHost runs it
+    // Console mode: StartWaitConsoleStop reading typed commands as examples/ConsoleHost runs it
     public class ConsoleTests
     {
         sealed class TypedLines : TextReader

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace LW_Server.Tests
 {
-    // The two framings every job rests on: client messages over TCP and serial frames from the BTD-200
+    // The two framings the server rests on: client messages over TCP and serial frames from the BTD-200
     public class FramingTests
     {
         static byte[] Bytes(string text) => Encoding.ASCII.GetBytes(text);

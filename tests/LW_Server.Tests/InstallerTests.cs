@@ -6,7 +6,7 @@ using Xunit;
 
 namespace LW_Server.Tests
 {
-    // Job 10: what InstallUtil would register on Windows, followed through the installer
+    // What InstallUtil would register on Windows, followed through the installer
     public class InstallerTests
     {
         [Fact]

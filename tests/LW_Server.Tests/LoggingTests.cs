@@ -5,7 +5,7 @@ using Xunit;
 
 namespace LW_Server.Tests
 {
-    // Job 9: the service, client app and serial logs as the INI's [Logging] switches set them
+    // The service, client app and serial logs as the INI's [Logging] switches set them
     public class LoggingTests
     {
         [Fact]

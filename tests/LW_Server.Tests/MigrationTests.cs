@@ -5,7 +5,7 @@ using Xunit;
 
 namespace LW_Server.Tests
 {
-    // Job 8: the earlier version's btdConfig.xml is migrated into the new settings at the service's start
+    // The earlier version's btdConfig.xml is migrated into the new settings at the service's start
     public class MigrationTests
     {
         static readonly string OldPath = Path.Combine(ServiceHost.Folder, "btdConfig.xml");

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace LW_Server.Tests
 {
-    // Job 6 (with 7): the BTD-200 serial link, through the service under mono-service, the detector
+    // The BTD-200 serial link and the store of its data, through the service under mono-service, the detector
     // stand-in on a pseudo-terminal and a client over loopback
     public class SerialTests
     {

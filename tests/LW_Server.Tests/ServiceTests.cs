@@ -5,7 +5,7 @@ using Xunit;
 
 namespace LW_Server.Tests
 {
-    // Job 1: run as a service under mono-service, stopped by SIGTERM
+    // Run as a service under mono-service, stopped by SIGTERM
     public class ServiceTests
     {
         [Fact]
