@@ -1,6 +1,6 @@
 namespace BRATEVEL.BTD.Common
 {
-    // Shared BTD-200 protocol values (LW/Common/Protocol/Constants.cs gives their numbers)
+    // Shared BTD-200 protocol values (Protocol/Constants.cs gives their numbers)
     public static class Common
     {
         // Command ids the device names in its replies

@@ -1,6 +1,6 @@
 namespace BRATEVEL.BTD.Protocol
 {
-    // Serial command ids the server sends (values from LW/Common/Protocol/Constants.cs)
+    // Serial command ids the server sends (values from Constants.cs)
     public enum eSerialCmd
     {
         F_GetStatusResponse = Constants.TX_PACKID_MODULESTATUS,
