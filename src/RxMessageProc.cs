@@ -765,7 +765,7 @@ namespace LW_Server
         /// <param name="tempBytes">input data buffer to be translated</param>
         private static void ProcessModuleInfoMessage(byte[] tempBytes)
         {
-             int refMsgNo = tempBytes[8];
+             int moduleNo = tempBytes[8];
 
 				//extract connected strings
 				string Ver = tempBytes[9].ToString() + "." + tempBytes[10].ToString() + "." + tempBytes[11].ToString() + "." + tempBytes[12].ToString();
@@ -776,91 +776,91 @@ namespace LW_Server
 
 				// Info strings
 				int i;
-				string BInf = Encoding.ASCII.GetString(tempBytes, 13, 12);
+				string BuildDate = Encoding.ASCII.GetString(tempBytes, 13, 12);
 
-				for (i=0; i < BInf.Length; i++)
+				for (i=0; i < BuildDate.Length; i++)
 				{
-					if (char.IsControl(BInf[i]))
+					if (char.IsControl(BuildDate[i]))
 					{
-						BInf = BInf.Substring(0, i);
+						BuildDate = BuildDate.Substring(0, i);
 						break;
 					}
 				}
 
-				BInf = BInf.Trim();
+				BuildDate = BuildDate.Trim();
 
-				string SerNo = Encoding.ASCII.GetString(tempBytes, 25, 12);
+				string BuildTime = Encoding.ASCII.GetString(tempBytes, 25, 12);
 
-				for (i=0; i < SerNo.Length; i++)
+				for (i=0; i < BuildTime.Length; i++)
 				{
-					if (char.IsControl(SerNo[i]))
+					if (char.IsControl(BuildTime[i]))
 					{
-						SerNo = SerNo.Substring(0, i);
+						BuildTime = BuildTime.Substring(0, i);
 						break;
 					}
 				}
 
-				SerNo = SerNo.Trim();
+				BuildTime = BuildTime.Trim();
 
 
 				string Date;
-				if ((BInf == "Not Avail") || (SerNo == "Not Avail"))
+				if ((BuildDate == "Not Avail") || (BuildTime == "Not Avail"))
 				{
 					Date = "BN/C";
 				}
 				else
 				{
-					Date = BInf + " " + SerNo;
+					Date = BuildDate + " " + BuildTime;
 				}
 
-				string GNSSInf = Encoding.ASCII.GetString(tempBytes, 37, 20);
+				string SerialNumber = Encoding.ASCII.GetString(tempBytes, 37, 20);
 
-				for (i=0; i < GNSSInf.Length; i++)
+				for (i=0; i < SerialNumber.Length; i++)
 				{
-					if (char.IsControl(GNSSInf[i]))
+					if (char.IsControl(SerialNumber[i]))
 					{
-						GNSSInf = GNSSInf.Substring(0, i);
+						SerialNumber = SerialNumber.Substring(0, i);
 						break;
 					}
 				}
-				GNSSInf = GNSSInf.Trim();
+				SerialNumber = SerialNumber.Trim();
 
-				if (GNSSInf == "Not Available")
+				if (SerialNumber == "Not Available")
 				{
-					GNSSInf = "BN/C";
+					SerialNumber = "BN/C";
 				}
 
-				string BInfRgn = Encoding.ASCII.GetString(tempBytes, 57, 20);
+				string PartNumber = Encoding.ASCII.GetString(tempBytes, 57, 20);
 
-				for (i=0; i < BInfRgn.Length; i++)
+				for (i=0; i < PartNumber.Length; i++)
 				{
-					if (char.IsControl(BInfRgn[i]))
+					if (char.IsControl(PartNumber[i]))
 					{
-						BInfRgn = BInfRgn.Substring(0, i);
+						PartNumber = PartNumber.Substring(0, i);
 						break;
 					}
 				}
-				BInfRgn = BInfRgn.Trim();
+				PartNumber = PartNumber.Trim();
 
-				if (BInfRgn == "Not Available")
+				if (PartNumber == "Not Available")
 				{
-					BInfRgn = "BN/C";
+					PartNumber = "BN/C";
 				}
 
-            CommentryLogOutput?.WriteLine("Rx BTD Data, module info, Msg = " + refMsgNo.ToString() + ", " + Ver + ", " + Date + ", " + GNSSInf + ", " + BInfRgn);
+            CommentryLogOutput?.WriteLine("Rx BTD Data, module info, Msg = " + moduleNo.ToString() + ", " + Ver + ", " + Date + ", " + SerialNumber + ", " + PartNumber);
 
-				if ((refMsgNo >= 0) && (refMsgNo < ModuleInfo.ModuleInfos.Length))
+				if ((moduleNo >= 0) && (moduleNo < ModuleInfo.ModuleInfos.Length))
 				{
 					// Dont save these for the GPS module, they are interpreted from the build date string
-					if (refMsgNo != (int)eModuleInfoIDs.eModIDGPS)
+					if (moduleNo != (int)eModuleInfoIDs.eModIDGPS)
 					{
-						ModuleInfo.ModuleInfos[refMsgNo].Version			= Ver;
-						ModuleInfo.ModuleInfos[refMsgNo].BuildDate		= Date;
-						ModuleInfo.ModuleInfos[refMsgNo].SerialNumber	= GNSSInf;
-						ModuleInfo.ModuleInfos[refMsgNo].PartNumber		= BInfRgn;
+						ModuleInfo.ModuleInfos[moduleNo].Version			= Ver;
+						ModuleInfo.ModuleInfos[moduleNo].BuildDate		= Date;
+						ModuleInfo.ModuleInfos[moduleNo].SerialNumber	= SerialNumber;
+						ModuleInfo.ModuleInfos[moduleNo].PartNumber		= PartNumber;
 					}
 
-					SerialComs.FlagGetModuleDone(refMsgNo);
+					SerialComs.FlagGetModuleDone(moduleNo);
 				}
         }
 
@@ -870,29 +870,29 @@ namespace LW_Server
         /// <param name="tempBytes">input data buffer to be translated</param>
         private static void ProcessNakModuleInfoMessage(byte[] tempBytes)
         {
-            int refMsgNo = tempBytes[11];
+            int moduleNo = tempBytes[11];
 
             // extract connected strings
             string version = "N/P";
 
-            string buildInfo = "N/P";
-            string gnssInfo = "N/P";
-            string bootInfo = "N/P";
+            string buildDate = "N/P";
+            string serialNumber = "N/P";
+            string partNumber = "N/P";
 
-            CommentryLogOutput?.WriteLine("Rx BTD Data, module info, Msg = " + refMsgNo.ToString() + ", " + version + ", " + buildInfo + ", " + gnssInfo + ", " + bootInfo);
+            CommentryLogOutput?.WriteLine("Rx BTD Data, module info, Msg = " + moduleNo.ToString() + ", " + version + ", " + buildDate + ", " + serialNumber + ", " + partNumber);
 
-            if ((refMsgNo >= 0) && (refMsgNo < ModuleInfo.ModuleInfos.Length))
+            if ((moduleNo >= 0) && (moduleNo < ModuleInfo.ModuleInfos.Length))
             {
                 // Dont save these for the GPS module, they are interpreted from the build date string
-                if (refMsgNo != (int)eModuleInfoIDs.eModIDGPS)
+                if (moduleNo != (int)eModuleInfoIDs.eModIDGPS)
                 {
-                    ModuleInfo.ModuleInfos[refMsgNo].Version		= version;
-                    ModuleInfo.ModuleInfos[refMsgNo].BuildDate		= buildInfo;
-                    ModuleInfo.ModuleInfos[refMsgNo].SerialNumber	= gnssInfo;
-                    ModuleInfo.ModuleInfos[refMsgNo].PartNumber		= bootInfo;
+                    ModuleInfo.ModuleInfos[moduleNo].Version		= version;
+                    ModuleInfo.ModuleInfos[moduleNo].BuildDate		= buildDate;
+                    ModuleInfo.ModuleInfos[moduleNo].SerialNumber	= serialNumber;
+                    ModuleInfo.ModuleInfos[moduleNo].PartNumber		= partNumber;
                 }
 
-                SerialComs.FlagGetModuleDone(refMsgNo);
+                SerialComs.FlagGetModuleDone(moduleNo);
             }
         }
         #endregion

@@ -104,9 +104,9 @@ namespace LW_Server
         {
             CultureInfo providerText = CultureInfo.InvariantCulture;
             double latitude = double.Parse(splitStrings[1], providerText);
-            double altitude = double.Parse(splitStrings[2], providerText);
+            double longitude = double.Parse(splitStrings[2], providerText);
             
-            BTD200.HandleLocation(latitude, altitude, message);
+            BTD200.HandleLocation(latitude, longitude, message);
             return true;
         }
 
@@ -195,10 +195,10 @@ namespace LW_Server
             }
             else if (splitStrings.Length == 4)
             {
-                int maxTotalClients = int.Parse(splitStrings[1], CultureInfo.InvariantCulture);
-                int maxNonLocalClients = int.Parse(splitStrings[2], CultureInfo.InvariantCulture); ;
-                int maxAdmins = int.Parse(splitStrings[3], CultureInfo.InvariantCulture); ;
-                BTD200.SetMaxClients(maxTotalClients, maxNonLocalClients, maxAdmins);
+                int maxClients = int.Parse(splitStrings[1], CultureInfo.InvariantCulture);
+                int maxMessengers = int.Parse(splitStrings[2], CultureInfo.InvariantCulture);
+                int maxAdmins = int.Parse(splitStrings[3], CultureInfo.InvariantCulture);
+                BTD200.SetMaxClients(maxClients, maxMessengers, maxAdmins);
             }
             else
             {

@@ -804,16 +804,16 @@ namespace LW_Server
             return true;
         }
 
-        private static bool SubnetsMatch(IPAddress addressAdaptor, IPAddress address2)
+        private static bool SubnetsMatch(IPAddress subnetIPAddress, IPAddress address2)
         {
             foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
             {
-                foreach (UnicastIPAddressInformation adapteraddressAdaptor in adapter.GetIPProperties().UnicastAddresses)
+                foreach (UnicastIPAddressInformation adapterAddress in adapter.GetIPProperties().UnicastAddresses)
                 {
-                    if (adapteraddressAdaptor.Address.Equals(addressAdaptor))
+                    if (adapterAddress.Address.Equals(subnetIPAddress))
                     {
-                        IPAddress Network = IPTools.GetNetworkAddress(addressAdaptor, IPTools.GetPrefixLength(adapteraddressAdaptor));
-                        IPAddress Network2 = IPTools.GetNetworkAddress(address2, IPTools.GetPrefixLength(adapteraddressAdaptor));
+                        IPAddress Network = IPTools.GetNetworkAddress(subnetIPAddress, IPTools.GetPrefixLength(adapterAddress));
+                        IPAddress Network2 = IPTools.GetNetworkAddress(address2, IPTools.GetPrefixLength(adapterAddress));
                         return Network2.Equals(Network);
                     }
                 }
@@ -1237,21 +1237,21 @@ namespace LW_Server
             // go through all active networks
             foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
             {
-                foreach (UnicastIPAddressInformation adapteraddressAdaptor in adapter.GetIPProperties().UnicastAddresses)
+                foreach (UnicastIPAddressInformation adapterAddress in adapter.GetIPProperties().UnicastAddresses)
                 {
                     // Check the family is allowed
-                    if (AddressFamilyAllowed(adapteraddressAdaptor.Address.AddressFamily) == true)
+                    if (AddressFamilyAllowed(adapterAddress.Address.AddressFamily) == true)
                     {
                         if (selectedSubnets == null)
                         {
                             // We are not using a list so get the default subnet for this address and make a subnet structure
-                            if (IPv4AllowedAll(adapteraddressAdaptor, adapter.OperationalStatus) == false &&
-                                IPv6AllowedAll(adapteraddressAdaptor, adapter.OperationalStatus) == false)
+                            if (IPv4AllowedAll(adapterAddress, adapter.OperationalStatus) == false &&
+                                IPv6AllowedAll(adapterAddress, adapter.OperationalStatus) == false)
                             {
                                 continue;
                             }
                             subnet = new Subnet(
-                                adapteraddressAdaptor.Address,
+                                adapterAddress.Address,
                                 false,
                                 false,
                                 false,
@@ -1262,7 +1262,7 @@ namespace LW_Server
                         else
                         {
                             // Find the subnet if it is on the list - otherwise ignore this network
-                            subnet = GetSubnetFromList(selectedSubnets, adapteraddressAdaptor.Address);
+                            subnet = GetSubnetFromList(selectedSubnets, adapterAddress.Address);
                             if (subnet == null)
                             {
                                 continue;
@@ -1270,21 +1270,21 @@ namespace LW_Server
                         }
 
                         // get which is the network address of the network we are connected to
-                        ClientListener clientListener = GetListenerFromList(_currentListeners, adapteraddressAdaptor.Address, subnet.ConnectionPort);
+                        ClientListener clientListener = GetListenerFromList(_currentListeners, adapterAddress.Address, subnet.ConnectionPort);
                         if (clientListener == null)
                         {
                             try
                             {
                                 // we are not currently listening on this network address so start one
-                                TcpListener listener = new TcpListener(adapteraddressAdaptor.Address, subnet.ConnectionPort);
-                                clientListener = new ClientListener(listener, adapteraddressAdaptor.Address, subnet.ConnectionPort);
+                                TcpListener listener = new TcpListener(adapterAddress.Address, subnet.ConnectionPort);
+                                clientListener = new ClientListener(listener, adapterAddress.Address, subnet.ConnectionPort);
                                 listener.Start();
-                                ClientAppCommentryLogOutput?.WriteLine("Started listening on subnet containing " + adapteraddressAdaptor.Address.ToString() + " port " + subnet.ConnectionPort.ToString());
+                                ClientAppCommentryLogOutput?.WriteLine("Started listening on subnet containing " + adapterAddress.Address.ToString() + " port " + subnet.ConnectionPort.ToString());
                             }
                             catch
                             {
                                 // Error starting the listener for this network - so it is not added to the list - it will be tried again on the next timer interval
-                                ClientAppListenerErrorLogOutput?.WriteLine("Error starting listener for clients on subnet containing " + adapteraddressAdaptor.Address.ToString() + " port " + subnet.ConnectionPort.ToString());
+                                ClientAppListenerErrorLogOutput?.WriteLine("Error starting listener for clients on subnet containing " + adapterAddress.Address.ToString() + " port " + subnet.ConnectionPort.ToString());
                                 clientListener = null;
                             }
                         }
@@ -1293,11 +1293,11 @@ namespace LW_Server
                             newListeners.Add(clientListener);
 
                             // Broadcast - i think that ipv6 and link local are broadcast using ipv4 protocol (see ipv6 rfc)
-                            if (adapteraddressAdaptor.Address.AddressFamily == AddressFamily.InterNetwork && subnet.NoBroadcast == false)
+                            if (adapterAddress.Address.AddressFamily == AddressFamily.InterNetwork && subnet.NoBroadcast == false)
                             {
-                                string localAdd = adapteraddressAdaptor.Address.ToString();
+                                string localAdd = adapterAddress.Address.ToString();
                                 byte[] msg = HandleClient.NetMessageEncode("BTD-200," + localAdd);
-                                IPAddress subnetBroadcastAddress = BroadcastAddress(adapteraddressAdaptor.Address, IPTools.GetPrefixLength(adapteraddressAdaptor));
+                                IPAddress subnetBroadcastAddress = BroadcastAddress(adapterAddress.Address, IPTools.GetPrefixLength(adapterAddress));
                                 try
                                 {
                                     UdpClient udpClient = new UdpClient();
@@ -1306,7 +1306,7 @@ namespace LW_Server
                                 }
                                 catch
                                 {
-                                    ClientAppCommentryLogOutput?.WriteLine("Error sending broadcast on subnet containing " + adapteraddressAdaptor.Address.ToString() + " port " + subnet.BroadcastPort.ToString());
+                                    ClientAppCommentryLogOutput?.WriteLine("Error sending broadcast on subnet containing " + adapterAddress.Address.ToString() + " port " + subnet.BroadcastPort.ToString());
                                 }
                             }
                         }

@@ -730,7 +730,7 @@ namespace LW_Server
       // expand this to allow valid modules
       if (ModuleNo != 1)
       {
-        SendNAK((int)eSerialCmd.F_TestGetModule, messageSeqNo, (byte)4);
+        SendNAK((int)eSerialCmd.F_GetModuleInfoRequest, messageSeqNo, (byte)4);
         return;
       }
 
@@ -782,7 +782,7 @@ namespace LW_Server
       // send command
       byte[] buffer = new byte[1];
       buffer[0] = (byte)1;
-      SerProtocol.SendCommand((int)eSerialCmd.F_ReportComms, buffer);
+      SerProtocol.SendCommand((int)eSerialCmd.F_StartSampling, buffer);
     }
 
     public static void GetSystemStatus()

@@ -16,10 +16,10 @@ namespace BRATEVEL.BTD.Common
             {
                 ljFCST = fcs;
 
-                byte tDivZeroPrevent;
+                byte tableIndex;
 
-                tDivZeroPrevent = (byte)((ljFCST >> 8) ^ data[i]);
-                fcs = table[tDivZeroPrevent];
+                tableIndex = (byte)((ljFCST >> 8) ^ data[i]);
+                fcs = table[tableIndex];
                 fcs ^= (ljFCST << 8) & 0xffff;
             }
             return (UInt16)fcs;

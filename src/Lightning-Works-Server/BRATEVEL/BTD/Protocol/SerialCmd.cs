@@ -6,10 +6,10 @@ namespace BRATEVEL.BTD.Protocol
         F_GetStatusResponse = Constants.TX_PACKID_MODULESTATUS,
         F_GetStatus = Constants.TX_PACKID_REQSYSSTATUS,
         F_ConfigureRequest = Constants.TX_PACKID_REQSYSCONFIG,
-        F_ReportComms = Constants.TX_PACKID_STARTSAMPLING,
+        F_StartSampling = Constants.TX_PACKID_STARTSAMPLING,
         F_GetModule = Constants.TX_PACKID_REQMODULE_INFO,
         F_GetModuleInfoResponse = Constants.TX_PACKID_MODULE_INFO,
-        F_TestGetModule = Constants.RX_PACKID_REQMODULE_INFO
+        F_GetModuleInfoRequest = Constants.RX_PACKID_REQMODULE_INFO
     }
 
     // Operating modes of the detector as the server reports them

@@ -170,8 +170,8 @@ namespace BRATEVEL.BTD.Protocol
             BinaryLogFile?.Write(ref DispBytes);
             Start = 0;
 
-            long WrongCRCCount;
-            while (Packet.NewFrame(DispBytes, ref Start, out Message, RxTime, out WrongCRCCount))
+            long DateTimeDiffTicks;
+            while (Packet.NewFrame(DispBytes, ref Start, out Message, RxTime, out DateTimeDiffTicks))
             {
                 if (Message != null)
                 {
