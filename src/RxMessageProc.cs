@@ -1,5 +1,6 @@
 using System.Globalization;
 using BRATEVEL.BTD.Common;
+using BRATEVEL.BTD.Protocol;
 using nsBTD200;
 using System;
 using System.Diagnostics;
@@ -102,12 +103,12 @@ namespace LW_Server
 
 			switch (CommandID)
             {
-                case 256:
+                case Constants.RX_PACKID_REQMODULESTATUS:
                     TxMessageSend.SendStatus(messageSeqNo);
                     BTD200.ForwardToClients("HEARTBEAT");
                     break;
 
-                case 512:
+                case Constants.RX_PACKID_SYSTEMSTATUS:
                     if (!maintenanceMonitor.IsRunning)
                     {
                         maintenanceMonitor.Start();
@@ -119,7 +120,7 @@ namespace LW_Server
                     BTD200.HandleBTDData(statusMsg, messageTime);
                     break;
 
-                case 768:
+                case Constants.RX_PACKID_NOFLASHDATA:
                     if (maintenanceMonitor.IsRunning)
                     {
                         maintenanceMonitor.Reset();
@@ -132,7 +133,7 @@ namespace LW_Server
 
                     break;
 
-                case 1024:
+                case Constants.RX_PACKID_FLASHDATA:
                     if (maintenanceMonitor.IsRunning)
                     {
                         maintenanceMonitor.Reset();
@@ -145,17 +146,17 @@ namespace LW_Server
 
                     break;
 
-                case 1280:
+                case Constants.RX_PACKID_WARNING:
                     TxMessageSend.SendACK(CommandID, messageSeqNo);
                     BTD200.ForwardToClients(Translate_Warning_Message(Message));
                     break;
 
-                case 1536:
+                case Constants.RX_PACKID_SYSTEMCONFIG:
                     SerialComs.SetAppConnected();
                     BTD200.HandleBTDConfig(Translate_Config_Message(Message));
                     break;
 
-                case 1792:
+                case Constants.RX_PACKID_COMMANDACK:
                     if ((Message[8] + (Message[9] << 8)) == (int) CommandNames.COMMAND_ID_GET_MODULEINFO)
                     {
                         ProcessNakModuleInfoMessage(Message);
@@ -176,27 +177,27 @@ namespace LW_Server
                     }
                     break;
 
-                case 2048:
+                case Constants.RX_PACKID_SITECHARDATA:
                     BTD200.ForwardToClients(Translate_Site_Char_Message(Message));
                     break;
 
-                case 2304:
+                case Constants.RX_PACKID_DATETIMEDATA:
                     BTD200.ForwardToClients(Translate_Datetime_Message(Message));
                     break;
 
-                case 2560:
+                case Constants.RX_PACKID_VERSIONDATA:
                     BTD200.ForwardToClients(Translate_Version_Message(Message));
                     break;
 
-                case 2816:
+                case Constants.RX_PACKID_EEPROMDATA:
                     BTD200.ForwardToClients(Translate_Eeprom_Message(Message));
                     break;
 
-                case 3840:
+                case Constants.RX_PACKID_RELAYCHANGE:
                     TxMessageSend.SendACK(CommandID, messageSeqNo);
                     break;
 
-                case 5632:
+                case Constants.RX_PACKID_DF_RESPONSE:
                     TxMessageSend.SendACK(CommandID, messageSeqNo);
                     stringMessage = Encoding.ASCII.GetString(Message, 8, Message.Length - 10);
                     if (stringMessage.Contains("OFFSET"))
@@ -205,24 +206,24 @@ namespace LW_Server
                     }
                     break;
 
-                case 6656:
+                case Constants.RX_PACKID_WXTIMING:
                     ErrorLogOutput?.WriteLine("Rx WXTIMING not applicable to this module");
 						  break;
 
-                case 7168:
+                case Constants.RX_PACKID_RELAY_STATES:
                     TxMessageSend.SendACK(CommandID, messageSeqNo);
                     break;
 
-					 case 7424:
+					 case Constants.RX_PACKID_REQMODULE_INFO:
 						 TxMessageSend.SendModuleInfo(messageSeqNo, Message);
 						  break;
 
-					 case 7680:
+					 case Constants.RX_PACKID_MODULE_INFO:
 						  ProcessModuleInfoMessage(Message);
 						  SerialComs.GetModuleInfoReceived();
 						  break;
 
-					 case 7936:
+					 case Constants.RX_PACKID_STATUSFROMREQ:
 						  if (!maintenanceMonitor.IsRunning)
 						  {
 							  maintenanceMonitor.Start();
@@ -232,23 +233,23 @@ namespace LW_Server
 						  BTD200.HandleBTDData(flashTestMessage, messageTime);
 						  break;
 
-					 case 8192:
+					 case Constants.RX_PACKID_SITECHARDATAFROMREQ:
 						  BTD200.ForwardToClients(Translate_Site_Char_Message(Message));
 						  break;
 
-					 case 3072:
-					 case 3328:
-					 case 3584:
-					 case 4096:
-					 case 4352:
-					 case 4608:
-					 case 4864:
-					 case 5120:
-					 case 5376:
-					 case 5888:
-					 case 6144:
-					 case 6400:
-					 case 6912:
+					 case Constants.RX_PACKID_SENSITIVITYDATA:
+					 case Constants.RX_PACKID_STHRESHDATA:
+					 case Constants.RX_PACKID_SERIALNUM:
+					 case Constants.RX_PACKID_SENSORID:
+					 case Constants.RX_PACKID_EEFLASHPARAM:
+					 case Constants.RX_PACKID_EEFLASHDATA:
+					 case Constants.RX_PACKID_FPGAVER:
+					 case Constants.RX_PACKID_FPGASTATUS:
+					 case Constants.RX_PACKID_FPGAREADBACK:
+					 case Constants.RX_PACKID_DEBUG_RESPONSE:
+					 case Constants.RX_PACKID_EEPAGE_DATA:
+					 case Constants.RX_PACKID_SCF_DATA:
+					 case Constants.RX_PACKID_RTCCAL_DATA:
 						  break;
 
 					 default:
@@ -686,7 +687,7 @@ namespace LW_Server
             ulong tVal2;
             switch (debugType)
             {
-                case 1:
+                case Constants.DEBUG_ADC:
                     i = 9;
                     temp += "ADC:,";
                     for (int j = 0; j < 9; j++)
@@ -704,7 +705,7 @@ namespace LW_Server
                     }
                     break;
 
-                case 2:
+                case Constants.DEBUG_ANT:
                     temp += "ANTENNA:,";
                     i = 9;
                     for (int j = 0; j < 8; j++)
@@ -715,7 +716,7 @@ namespace LW_Server
                     }
                     break;
 
-                case 3:
+                case Constants.DEBUG_TIMING:
                     temp += "TIMINGS:,";
                     i = 9;
                     for (int j = 0; j < 12; j++)
@@ -726,11 +727,11 @@ namespace LW_Server
                     }
                     break;
 
-                case 4:
+                case Constants.DEBUG_RESETTIMING:
                     temp += " - TIMING RESET";
                     break;
 
-                case 5:
+                case Constants.DEBUG_FLASHCOUNTS:
                     temp += "FLASH:,";
                     i = 9;
                     byte tVal3;

@@ -148,7 +148,7 @@ namespace LW_Server
                 
                 string valuesString = "," + moduleInfoNumber.ToString(CultureInfo.InvariantCulture);
                 
-                if (BTD200.ModuleCollected(moduleInfoNumber) || moduleInfoNumber ==1) //Module info already collected or always display the Ctrl.
+                if (BTD200.ModuleCollected(moduleInfoNumber) || moduleInfoNumber == (int)ModuleInfo.InfoModuleIDs.UICS) //Module info already collected or always display the Ctrl.
                 {
                     valuesString += "," + ModuleInfo.ModuleInfos[moduleInfoNumber].Version;
                     valuesString += "," + ModuleInfo.ModuleInfos[moduleInfoNumber].SerialNumber;

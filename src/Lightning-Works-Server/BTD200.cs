@@ -16,6 +16,7 @@ using System.Reflection;
 
 using BRATEVEL.Common;
 using BRATEVEL.BTD.Common;
+using BRATEVEL.BTD.Protocol;
 using BRATEVEL.Assembly;
 using BRATEVEL.XMLServerSettings;
 using BRATEVEL.BTD200.Common;
@@ -1210,7 +1211,7 @@ namespace LW_Server
             btdConfiguration.relayInactiveStopTime = new DateTime(2000, 1, 1, 0, 0, 0);
             btdConfiguration.sensorID = 1;
             btdConfiguration.adminPasswordHash = PasswordHash.GenerateHash("admin");
-            btdConfiguration.operatingMode = 10;
+            btdConfiguration.operatingMode = (int)ePrimaryState.Disconnected;
             btdConfiguration.siteCorrection = 1.0f;
         }
 
@@ -1852,7 +1853,7 @@ namespace LW_Server
 
         private static void SetServerModuleInfo()
         {
-            int index = 1;
+            int index = (int)ModuleInfo.InfoModuleIDs.UICS;
             ModuleInfo.ModuleInfos[index].Version = GetServerVersion();
             ModuleInfo.ModuleInfos[index].BuildDate = GetServerBuildDate();
             ModuleInfo.ModuleInfos[index].PartNumber = GetServerPartNumber();
@@ -1863,7 +1864,7 @@ namespace LW_Server
             // Replace all "SN/C" that are used to indicate "Check this module".
             for (int i = 0; i < ModuleInfo.ModuleInfos.Length; i++)
             {
-                if (i != 1)
+                if (i != (int)ModuleInfo.InfoModuleIDs.UICS)
                 {
                     if (ModuleInfo.ModuleInfos[i].Version != "N/A")
                     {

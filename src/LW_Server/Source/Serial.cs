@@ -163,18 +163,18 @@ namespace LW_Server
       SerialFrame.ErrorLogOutput = new SerialFrameLogOutput(curDebugLogFile, true, serialConsoleFrameErrors);
       SerialFrame.DataLogOutput = new SerialFrameLogOutput(curDebugLogFile, serialLogFrameData, serialConsoleFrameData);
 
-      SerialFrame.Init(serialPort, messageQ, BTD200.RxCorruption, BTD200.TxCorruption, 0);
+      SerialFrame.Init(serialPort, messageQ, BTD200.RxCorruption, BTD200.TxCorruption, Constants.MSGNO_BS);
       SerProtocol.Init(
-        64,      // Tx ring size
-         0,      // Rx Res 0 (res)
-         1,      // Rx Res 1 (command)
-         0,      // Rx Res 2 (command R)
-         1,      // Rx Res 3 (response)
-         0,      // Rx Res 4 (response R)
-        52,      // Rx Res 2 (Time Out)
-      8704,      // Rx Res 3 (Connect)
-      8448,      // Rx Res 4 (Disconnect)
-        51,      // Rx Res 5 (Log Text)
+        Constants.MSGNO_UICS,                           // our command source
+        Constants.MSGNO_BS,                             // their command source
+        Constants.DEST_UICS,                            // our dest
+        Constants.DEST_BS,                              // their dest
+        Constants.SOURCE_UICS,                          // our source
+        Constants.SOURCE_BS,                            // their source
+        Constants.TX_PACKID_UICSTXCMD_CONNECTREQUEST,   // Tx connect
+        Constants.RX_PACKID_UICSTXCMD_CONNECTACCEPT,    // Tx connect accept
+        Constants.RX_PACKID_BSTXCMD_CONNECTREQUEST,     // Rx connect
+        Constants.TX_PACKID_BSTXCMD_CONNECTACCEPT,      // Rx connect accept
         new SerProtocol.RxMessageProcessDelegate(RxMessageProcess.ProcessMessage));         // Rx message handler delegate
       SerProtocol.TxCmdMaxRetriesReached += TxCmdDisconnectedHandler;
       SerProtocol.TxCmdBufferOverflow += TxCmdDisconnectedHandler;
@@ -492,7 +492,7 @@ namespace LW_Server
     }
     private static void GetModuleInfos()
     {
-      if (GetModuleNext == 1) { GetModuleNext++; return; }    // skip BTD200 module
+      if (GetModuleNext == (int)ModuleInfo.InfoModuleIDs.UICS) { GetModuleNext++; return; }    // skip BTD200 module
 
       if (GetModuleIntervalCount > 0) { GetModuleIntervalCount--; }
 
@@ -662,7 +662,7 @@ namespace LW_Server
       buffer[0] = (byte)CommandID;
       buffer[1] = (byte)(CommandID >> 8);
       buffer[2] = (byte)SerialFrame.eResponse.ACK;
-      buffer[3] = 1;
+      buffer[3] = Constants.RXACK_OK;
       buffer[4] = 0;
       buffer[5] = 0;
       buffer[6] = 0;
@@ -672,7 +672,7 @@ namespace LW_Server
       buffer[10] = 0;
       buffer[11] = 0;
 
-      SerProtocol.SendResponse(1, messageSeqNo, buffer);
+      SerProtocol.SendResponse(Constants.TX_PACKID_ACK, messageSeqNo, buffer);
     }
     public static void SendNAK(ushort CommandID, int messageSeqNo, byte ResponseData1)
     {
@@ -690,7 +690,7 @@ namespace LW_Server
       buffer[10] = 0;
       buffer[11] = 0;
 
-      SerProtocol.SendResponse(1, messageSeqNo, buffer);
+      SerProtocol.SendResponse(Constants.TX_PACKID_ACK, messageSeqNo, buffer);
     }
     public static void SendStatus(int messageSeqNo)
     {
@@ -728,9 +728,9 @@ namespace LW_Server
       Byte ModuleNo = Message[8];
 
       // expand this to allow valid modules
-      if (ModuleNo != 1)
+      if (ModuleNo != Constants.MODULE_INFO_UICS)
       {
-        SendNAK((int)eSerialCmd.F_GetModuleInfoRequest, messageSeqNo, (byte)4);
+        SendNAK((int)eSerialCmd.F_GetModuleInfoRequest, messageSeqNo, Constants.RXACK_BAD_PARAMETER);
         return;
       }
 

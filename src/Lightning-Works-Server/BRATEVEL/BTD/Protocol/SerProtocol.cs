@@ -96,7 +96,7 @@ namespace BRATEVEL.BTD.Protocol
             byte[] Message)
         {
             // Broadcast commands.
-            if (destAddress == 7)
+            if (destAddress == Constants.DEST_BROADCAST)
             {
                 RxCmdHandleProtocolForAppCommandBroadcast(commandID, messageSeqNo, Message);
             }

@@ -247,8 +247,8 @@ namespace BRATEVEL.BTD.Protocol
                     int MessageDest = (int)((MessageSourceField >> 5) & 0x07);
                     int MessageSource = (int)((MessageSourceField >> 1) & 0x03);
 
-                    int MessageCmdSource = MessageCmdByte & 0xC0;         // Command (binary 00) or Response (binary 01)
-                    int MessageSeqNo = MessageCmdByte & 0x3F;            // 0-63 for command, echoed back in response
+                    int MessageCmdSource = MessageCmdByte & Constants.MSGNO_CMD_SOURCE_MASK;         // Command (binary 00) or Response (binary 01)
+                    int MessageSeqNo = MessageCmdByte & Constants.MSGNO_SEQUENCENO_MASK;            // 0-63 for command, echoed back in response
 
                     string SendType;
                     if (MessageCmdSource != theirMessageNumberCmdSource)
