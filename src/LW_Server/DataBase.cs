@@ -132,8 +132,7 @@ namespace LW_Server
             // Find the occurrence of a DD/MM/YY in the string. There are required to be commas on either side
             Regex dateMatch = new Regex(@",(\d\d)/(\d\d)/(\d\d),");
             // Rearrange the string automatically (and assume a 21st century date...) YYYY-MM-DD
-            string Message1 = dateMatch.Replace(Message, @",20$3-$2-$1,");
-            return Message1;
+            return dateMatch.Replace(Message, @",20$3-$2-$1,");
         }
 
         DateTime _lastDBErrorLogTime;
@@ -143,7 +142,7 @@ namespace LW_Server
             if (_lastDBErrorLogTime == default || (DateTime.UtcNow - _lastDBErrorLogTime >= new TimeSpan(0, 0, BTD200.AppLogDBErrorMinIntervalSecs)))
             {
                 _lastDBErrorLogTime = DateTime.UtcNow;
-                BTD200.ClientAppTxRxLogOutput.WriteLine(eX.Message.ToString());
+                BTD200.ClientAppTxRxLogOutput.WriteLine(eX.Message);
             }
         }
     }

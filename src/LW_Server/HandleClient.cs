@@ -144,8 +144,6 @@ namespace LW_Server
 
             if ((moduleInfoNumber >= ModuleInfo.ModuleInfos.GetLowerBound(0)) && (moduleInfoNumber <= ModuleInfo.ModuleInfos.GetUpperBound(0)))
             {
-                string MODULEINFOstring = "MODULE-INFO"; 
-                
                 string valuesString = "," + moduleInfoNumber.ToString(CultureInfo.InvariantCulture);
                 
                 if (BTD200.ModuleCollected(moduleInfoNumber) || moduleInfoNumber == (int)ModuleInfo.InfoModuleIDs.UICS) //Module info already collected or always display the Ctrl.
@@ -162,7 +160,7 @@ namespace LW_Server
                     valuesString += ",SN/C"; //SN/C
                     valuesString += ",SN/C"; //SN/C
                 }
-                ClientWrite(MODULEINFOstring, valuesString);
+                ClientWrite("MODULE-INFO", valuesString);
             }
 
             return true;

@@ -237,7 +237,7 @@ namespace LW_Server
                 _timerCount = (_broadcastPeriodSecs - 1) * 10;
 
                 // Start the 100 millisecond timer
-                _timer = new System.Timers.Timer((float)100.0);
+                _timer = new System.Timers.Timer(100);
                 _timer.AutoReset = true;
                 _timer.Elapsed += new ElapsedEventHandler(Timer_Tick);
                 _timer.Start();
@@ -323,8 +323,7 @@ namespace LW_Server
                 //- User subnets specified in list with default ip and ports
                 if (networkSettings.UserSelectedSubnets.Count == 0)
                 {
-                    string mess = "Network Parameters: ";
-                    BTD200.ServiceDebugLogFile?.WriteLine(mess + "User selected subnets set but no valid subnets specified");
+                    BTD200.ServiceDebugLogFile?.WriteLine("Network Parameters: User selected subnets set but no valid subnets specified");
                     return false;
                 }
                 // update list with defaults for non specified ports

@@ -781,7 +781,7 @@ namespace LW_Server
     {
       // send command
       byte[] buffer = new byte[1];
-      buffer[0] = (byte)1;
+      buffer[0] = 1;
       SerProtocol.SendCommand((int)eSerialCmd.F_StartSampling, buffer);
     }
 

@@ -142,8 +142,7 @@ namespace BRATEVEL.IPTools
                     iPBytes[i / 8] &= (byte)~(0x80 >> (i % 8));
                 }
 
-                var netIPAddress = new IPAddress(iPBytes);
-                return netIPAddress;
+                return new IPAddress(iPBytes);
             }
             throw new NotSupportedException("Only InterNetworkV6 or InterNetwork address families are supported.");
         }

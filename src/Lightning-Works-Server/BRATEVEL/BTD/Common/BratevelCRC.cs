@@ -35,13 +35,13 @@ namespace BRATEVEL.BTD.Common
             UInt32 ljCRC;
             UInt32 ljData;
 
-            ljData = (UInt32)0;
-            for (i = (UInt32)0; i < (UInt32)256; i++)
+            ljData = 0;
+            for (i = 0; i < 256; i++)
             {
                 ljData = i << 8;
                 ljCRC = 0;
 
-                for (j = (UInt32)0; j < (UInt32)8; j++)
+                for (j = 0; j < 8; j++)
                 {
                     if (((ljCRC ^ ljData) & 0x8000) != 0)
                     {

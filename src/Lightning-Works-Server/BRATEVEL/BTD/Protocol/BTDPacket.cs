@@ -133,7 +133,7 @@ namespace BRATEVEL.BTD.Protocol
                 }
 
                 // get the frame length
-                CurPacketLength     = (((int) UnusedBytes[3]) << 8) + UnusedBytes[2];
+                CurPacketLength     = (UnusedBytes[3] << 8) + UnusedBytes[2];
                 if (CurPacketLength < 7 || CurPacketLength > MaxPacketLen)
                 {
                     PacketReSync        = true;

@@ -244,8 +244,8 @@ namespace BRATEVEL.BTD.Protocol
 
                     byte MessageCmdByte = Message[7];
 
-                    int MessageDest = (int)((MessageSourceField >> 5) & 0x07);
-                    int MessageSource = (int)((MessageSourceField >> 1) & 0x03);
+                    int MessageDest = (MessageSourceField >> 5) & 0x07;
+                    int MessageSource = (MessageSourceField >> 1) & 0x03;
 
                     int MessageCmdSource = MessageCmdByte & Constants.MSGNO_CMD_SOURCE_MASK;         // Command (binary 00) or Response (binary 01)
                     int MessageSeqNo = MessageCmdByte & Constants.MSGNO_SEQUENCENO_MASK;            // 0-63 for command, echoed back in response
