@@ -42,22 +42,22 @@ namespace UICS_Server_Service
         {
             CommentryLogOutput = new SerialComsLogOutput(curDebugLogFile);
             SerialFrame.Init(serialPort, messageQ, BTD200.RxCorruption,
-                            BTD200.TxCorruption, 0, curDebugLogFile);
+                            BTD200.TxCorruption, Constants.MSGNO_BS, curDebugLogFile);
             SerialFrame.CommentryLogOutput = new SerialFrameLogOutput(curDebugLogFile);
             SerialFrame.DataLogOutput = curDebugLogFile;
 
 
             SerProtocol.Init(
-                64,
-                0,
-                1,
-                0,
-                1,
-                0,
-                52,
-                8704,
-                8448,
-                51,
+                Constants.MSGNO_UICS,
+                Constants.MSGNO_BS,
+                Constants.DEST_UICS,
+                Constants.DEST_BS,
+                Constants.SOURCE_UICS,
+                Constants.SOURCE_BS,
+                Constants.TX_PACKID_UICSTXCMD_CONNECTREQUEST,
+                Constants.RX_PACKID_UICSTXCMD_CONNECTACCEPT,
+                Constants.RX_PACKID_BSTXCMD_CONNECTREQUEST,
+                Constants.TX_PACKID_BSTXCMD_CONNECTACCEPT,
                 RxMessageProcess.ProcessMessage
             );
 
@@ -347,7 +347,7 @@ namespace UICS_Server_Service
 
         private static void GetModuleInfos()
         {
-            if (GetModuleNext == 1)
+            if (GetModuleNext == (int)ModuleInfo.InfoModuleIDs.UICS)
             {
                 GetModuleNext++;
                 return;

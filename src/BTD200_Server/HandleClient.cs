@@ -119,7 +119,7 @@ namespace UICS_Server_Service
                         * it on as a command
                         */
 
-                        int set_byte = (int)bytesFrom[5] + ((int)bytesFrom[6] << 8);
+                        int set_byte = bytesFrom[5] + (bytesFrom[6] << 8);
                         var message = new Byte[dataFromClient.Length - 8];
                         int j = 0;
                         int i = 8;
@@ -153,14 +153,14 @@ namespace UICS_Server_Service
                         {
                             IsAdmin = true;
                             //Admin Accept
-                            var rejectMessage = Encoding.ASCII.GetBytes("ADMIN-ACCEPT$");
-                            networkStream.Write(rejectMessage, 0, rejectMessage.Length);
+                            var acceptMessage = Encoding.ASCII.GetBytes("ADMIN-ACCEPT$");
+                            networkStream.Write(acceptMessage, 0, acceptMessage.Length);
                         }
                     }
                     else if (dataFromClient.Contains("SERVER-VERSION"))
                     {
-                        var rejectMessage = Encoding.ASCII.GetBytes("Server version: " + BTD200.GetServerVersion() + "$");
-                        networkStream.Write(rejectMessage, 0, rejectMessage.Length);
+                        var versionMessage = Encoding.ASCII.GetBytes("Server version: " + BTD200.GetServerVersion() + "$");
+                        networkStream.Write(versionMessage, 0, versionMessage.Length);
                     }
                     else if (dataFromClient.Contains("MODULE-INFO"))
                     {
@@ -169,7 +169,7 @@ namespace UICS_Server_Service
                         if(moduleId >= ModuleInfo.ModuleInfos.GetLowerBound(0) && moduleId <= ModuleInfo.ModuleInfos.GetUpperBound(0))
                         {
                             string version = @"MODULE-INFO," + moduleId.ToString(CultureInfo.InvariantCulture);
-                            if (BTD200.ModuleCollected(moduleId) || moduleId == 1)
+                            if (BTD200.ModuleCollected(moduleId) || moduleId == (int)ModuleInfo.InfoModuleIDs.UICS)
                             {
                                 version += @"," + ModuleInfo.ModuleInfos[moduleId].Version;
                                 version += @"," + ModuleInfo.ModuleInfos[moduleId].SerialNumber;
@@ -184,8 +184,8 @@ namespace UICS_Server_Service
                                 version += @",SN/C";
                             }
 
-                            var rejectMessage = Encoding.ASCII.GetBytes(version + "$");
-                            networkStream.Write(rejectMessage, 0, rejectMessage.Length);
+                            var moduleInfoMessage = Encoding.ASCII.GetBytes(version + "$");
+                            networkStream.Write(moduleInfoMessage, 0, moduleInfoMessage.Length);
                         }
                     }
                     else if (dataFromClient.Contains("KICK_ADMIN") || dataFromClient.Contains("KICK-ADMIN"))
@@ -206,9 +206,9 @@ namespace UICS_Server_Service
                         if(dataComponents.Length >= 4 )
                         {
                             int set_Max_Clients = Int32.Parse(dataComponents[1], CultureInfo.InvariantCulture);
-                            int set_Max_Admins = Int32.Parse(dataComponents[2], CultureInfo.InvariantCulture);
-                            int set_Max_Messengers = Int32.Parse(dataComponents[3], CultureInfo.InvariantCulture);
-                            BTD200.Set_Max_Clients(set_Max_Clients, set_Max_Admins, set_Max_Messengers);
+                            int set_Max_Messengers = Int32.Parse(dataComponents[2], CultureInfo.InvariantCulture);
+                            int set_Max_Admins = Int32.Parse(dataComponents[3], CultureInfo.InvariantCulture);
+                            BTD200.Set_Max_Clients(set_Max_Clients, set_Max_Messengers, set_Max_Admins);
                         }
                         else
                         {
@@ -220,7 +220,7 @@ namespace UICS_Server_Service
                 catch (IOException e)
                 {
                     var inner = e.InnerException as SocketException;
-                    if (inner == null || inner.ErrorCode != 10060)
+                    if (inner == null || inner.ErrorCode != (int)SocketError.TimedOut)
                     {
                         run = false;
                     }

@@ -609,7 +609,7 @@ namespace BTD200BinaryInterface
 
             switch (debugRespType)
             {
-                case 1: //This is the ADC_AND_NOISE message
+                case Constants.DEBUG_ADC: //This is the ADC_AND_NOISE message
                     debugIndex = 9;
 
                     debugResp += "ADC:,";
@@ -626,7 +626,7 @@ namespace BTD200BinaryInterface
                         debugIndex += 2;
                     }
                 break;
-                case 2: //This is the ANTENNA_GAINS message
+                case Constants.DEBUG_ANT: //This is the ANTENNA_GAINS message
                     debugResp += "ANTENNA:,";
                     debugIndex = 9;
                     for (int channelNumber = 0; channelNumber < 8; channelNumber++)
@@ -636,7 +636,7 @@ namespace BTD200BinaryInterface
                         debugIndex += 2;
                     }
                 break;
-                case 3: //This is the TIMINGS message
+                case Constants.DEBUG_TIMING: //This is the TIMINGS message
                     debugResp += "TIMINGS:,";
                     debugIndex = 9;
                     for (int channelNumber = 0; channelNumber < 12; channelNumber++)
@@ -646,10 +646,10 @@ namespace BTD200BinaryInterface
                         debugIndex += 4;
                     }
                 break;
-                case 4: //This is the TIMING_RESET message
+                case Constants.DEBUG_RESETTIMING: //This is the TIMING_RESET message
                     debugResp += " - TIMING RESET";
                 break;
-                case 5: //This is the FLASH_CHANNELS message
+                case Constants.DEBUG_FLASHCOUNTS: //This is the FLASH_CHANNELS message
                     debugResp += "FLASH:,";
                     debugIndex = 9;
                     int flashByte = tempBytes[debugIndex];

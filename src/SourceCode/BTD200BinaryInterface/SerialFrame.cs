@@ -198,17 +198,17 @@ namespace BTD200BinaryInterface
                     {
                     if (Message.Length >= 10)
                         {
-                        byte uses = Message[4];
+                        byte MessageAddress = Message[4];
                         ushort RxCommandId = Convert.ToUInt16(Message[6]);
                         RxCommandId <<= 8;
                         RxCommandId += Convert.ToUInt16(Message[5]);
 
                         byte MessageControl = Message[7];
 
-                        int destAddress = (uses >> 5) & 7;
-                        int sourceAddress = (uses >> 1) & 3;
-                        int messageCmdSource = MessageControl & 0xC0;
-                        int messageSeqNo = MessageControl & 0x3F;
+                        int destAddress = (MessageAddress >> 5) & 7;
+                        int sourceAddress = (MessageAddress >> 1) & 3;
+                        int messageCmdSource = MessageControl & Constants.MSGNO_CMD_SOURCE_MASK;
+                        int messageSeqNo = MessageControl & Constants.MSGNO_SEQUENCENO_MASK;
 
                         string CommandResponse;
                         if (messageCmdSource != theirMessageNumberCmdSource)

@@ -13,8 +13,8 @@ namespace BTD200BinaryInterface
             byte[] Command = new byte[12];
             Command[0] = (byte)CommandID;
             Command[1] = (byte)(CommandID >> 8);
-            Command[2] = 0x06;      // ACK byte
-            Command[3] = 0x01;      // SUCCESSFUL
+            Command[2] = Constants.RX_ACK;
+            Command[3] = Constants.RXACK_OK;
             Command[4] = 0x00;
             Command[5] = 0x00;
             Command[6] = 0x00;
@@ -31,7 +31,7 @@ namespace BTD200BinaryInterface
             byte[] Command = new byte[12];
             Command[0] = (byte)CommandID;
             Command[1] = (byte)(CommandID >> 8);
-            Command[2] = 0x15;      // NAK
+            Command[2] = Constants.RX_NAK;
             Command[3] = ResponseData1;
             Command[4] = 0x00;
             Command[5] = 0x00;
@@ -69,7 +69,7 @@ namespace BTD200BinaryInterface
 
             if (ModuleNo != Constants.MODULE_INFO_UICS)
                 {
-                SendNAK(Constants.RX_PACKID_REQMODULE_INFO, messageSeqNo, 4);
+                SendNAK(Constants.RX_PACKID_REQMODULE_INFO, messageSeqNo, Constants.RXACK_BAD_PARAMETER);
                 return;
                 }
 
