@@ -35,8 +35,8 @@ namespace BTD200BinaryInterface
             for (I = 0; I < Count; I++)
             {
                 T = fcs;
-                byte unsignedC = (byte) ((T >> 8) ^ data[I]);
-                fcs = table[unsignedC];
+                byte tableIndex = (byte) ((T >> 8) ^ data[I]);
+                fcs = table[tableIndex];
                 fcs ^= ((T << 8) & 0xffff);
             }
 
