@@ -102,12 +102,12 @@ namespace UICS_Server_Service
                     {
                         var dataParse = dataFromClient.Split(',');
                         int DID_from_buffer = Int32.Parse(dataParse[1], CultureInfo.InvariantCulture);
-                        int set_byte = Int32.Parse(dataParse[2], CultureInfo.InvariantCulture);
+                        int commandId = Int32.Parse(dataParse[2], CultureInfo.InvariantCulture);
                         int pack_len = Int32.Parse(dataParse[3], CultureInfo.InvariantCulture);
 
                         var dataString = Convert.FromBase64String(dataParse[4]);
                         
-                        BTD200.Send_Command(DID_from_buffer, set_byte, dataString);
+                        BTD200.Send_Command(DID_from_buffer, commandId, dataString);
 
                         continue;
                     }
@@ -119,7 +119,7 @@ namespace UICS_Server_Service
                         * it on as a command
                         */
 
-                        int set_byte = bytesFrom[5] + (bytesFrom[6] << 8);
+                        int commandId = bytesFrom[5] + (bytesFrom[6] << 8);
                         var message = new Byte[dataFromClient.Length - 8];
                         int j = 0;
                         int i = 8;
@@ -129,7 +129,7 @@ namespace UICS_Server_Service
                             message[j] = bytesFrom[i++];
                         }
 
-                        BTD200.Send_Command(bytesFrom[4], set_byte, message);
+                        BTD200.Send_Command(bytesFrom[4], commandId, message);
 
                         continue;
                     }

@@ -68,9 +68,9 @@ namespace LW_Server
                     BTD200.ClientAppCommentryLogOutput?.WriteLine("Parameter Decode Error: " + splitStrings[0]);
                 }
             }
-            catch (Exception crap)
+            catch (Exception ex)
             {
-                BTD200.ClientAppCommentryLogOutput?.WriteLine("Parameter decode exception: " + splitStrings[0] + ": " + crap.Message);
+                BTD200.ClientAppCommentryLogOutput?.WriteLine("Parameter decode exception: " + splitStrings[0] + ": " + ex.Message);
             }
         }
 
@@ -92,11 +92,11 @@ namespace LW_Server
 
         private bool CmdCMDASCII(string[] splitStrings, string message)
         {
-            int command = int.Parse(splitStrings[1], CultureInfo.InvariantCulture);
-            int address = int.Parse(splitStrings[2], CultureInfo.InvariantCulture);
-            int subAddress = int.Parse(splitStrings[3],  CultureInfo.InvariantCulture);
+            int destModuleId = int.Parse(splitStrings[1], CultureInfo.InvariantCulture);
+            int commandId = int.Parse(splitStrings[2], CultureInfo.InvariantCulture);
+            int paramsLength = int.Parse(splitStrings[3],  CultureInfo.InvariantCulture);
             byte[] asciiString = Convert.FromBase64String(splitStrings[4]);
-            BTD200.Send_Command(command, address, asciiString);
+            BTD200.Send_Command(destModuleId, commandId, asciiString);
             return true;
         }
 
@@ -277,19 +277,19 @@ namespace LW_Server
                         run = false;    // the client closed the connection
                     }
                 }
-                catch (IOException crap)
+                catch (IOException ex)
                 {
                     // If its a read timeout suppress logging
-                    if ((crap.InnerException is SocketException socketException) && (socketException.ErrorCode == (int)SocketError.TimedOut))
+                    if ((ex.InnerException is SocketException socketException) && (socketException.ErrorCode == (int)SocketError.TimedOut))
                         continue;
 
-                    BTD200.ClientAppCommentryLogOutput?.WriteLine("Exception in HandleClient: " + crap.ToString());
+                    BTD200.ClientAppCommentryLogOutput?.WriteLine("Exception in HandleClient: " + ex.ToString());
                     run = false;
                     break;
                 }
-                catch (Exception crap)
+                catch (Exception ex)
                 {
-                    BTD200.ClientAppCommentryLogOutput?.WriteLine("Exception in HandleClient: " + crap.ToString());
+                    BTD200.ClientAppCommentryLogOutput?.WriteLine("Exception in HandleClient: " + ex.ToString());
                     run = false;
                     break;
                 }
