@@ -791,7 +791,7 @@ namespace UICS_Server_Service
 
         public static void Send_Command(Int32 DestModuleId, Int32 CommandId, Byte[] cmdString)
         {
-            if (DestModuleId == 0x00)
+            if (DestModuleId == BTD200BinaryInterface.Constants.DEST_BS)
             {
                 BTD200BinaryInterface.TxMessageSend.SendCommandFromUICS(CommandId, cmdString);
             }

@@ -1786,7 +1786,7 @@ namespace LW_Server
         // Commands from APIs
         public static void Send_Command(int DestModuleId, int CommandId, byte[] cmdString)
         {
-            if (DestModuleId == 0)
+            if (DestModuleId == Constants.DEST_BS)
             {
                 TxMessageSend.SendCommandFromUICS(CommandId, cmdString);
             }
