@@ -679,85 +679,85 @@ namespace LW_Server
 
         private static string Translate_DebugResp_Message(byte[] tempBytes)
         {
-            string temp = "DEBUG - ";
+            string debugResp = "DEBUG - ";
 
             int debugType = tempBytes[8];
-            int i;
-            ushort tVal;
-            ulong tVal2;
+            int debugIndex;
+            ushort channelValue;
+            ulong timingValue;
             switch (debugType)
             {
                 case Constants.DEBUG_ADC:
-                    i = 9;
-                    temp += "ADC:,";
+                    debugIndex = 9;
+                    debugResp += "ADC:,";
                     for (int j = 0; j < 9; j++)
                     {
-                        tVal = BitConverter.ToUInt16(tempBytes, i);
-                        temp += tVal.ToString(CultureInfo.InvariantCulture) + ",";
-                        i += 2;
+                        channelValue = BitConverter.ToUInt16(tempBytes, debugIndex);
+                        debugResp += channelValue.ToString(CultureInfo.InvariantCulture) + ",";
+                        debugIndex += 2;
                     }
 
                     for (int j = 0; j < 9; j++)
                     {
-                        tVal = BitConverter.ToUInt16(tempBytes, i);
-                        temp += tVal.ToString(CultureInfo.InvariantCulture) + ",";
-                        i += 2;
+                        channelValue = BitConverter.ToUInt16(tempBytes, debugIndex);
+                        debugResp += channelValue.ToString(CultureInfo.InvariantCulture) + ",";
+                        debugIndex += 2;
                     }
                     break;
 
                 case Constants.DEBUG_ANT:
-                    temp += "ANTENNA:,";
-                    i = 9;
+                    debugResp += "ANTENNA:,";
+                    debugIndex = 9;
                     for (int j = 0; j < 8; j++)
                     {
-                        tVal = BitConverter.ToUInt16(tempBytes, i);
-                        temp += tVal.ToString(CultureInfo.InvariantCulture) + ",";
-                        i += 2;
+                        channelValue = BitConverter.ToUInt16(tempBytes, debugIndex);
+                        debugResp += channelValue.ToString(CultureInfo.InvariantCulture) + ",";
+                        debugIndex += 2;
                     }
                     break;
 
                 case Constants.DEBUG_TIMING:
-                    temp += "TIMINGS:,";
-                    i = 9;
+                    debugResp += "TIMINGS:,";
+                    debugIndex = 9;
                     for (int j = 0; j < 12; j++)
                     {
-                        tVal2 = BitConverter.ToUInt32(tempBytes, i);
-                        temp += tVal2.ToString(CultureInfo.InvariantCulture) + ",";
-                        i += 4;
+                        timingValue = BitConverter.ToUInt32(tempBytes, debugIndex);
+                        debugResp += timingValue.ToString(CultureInfo.InvariantCulture) + ",";
+                        debugIndex += 4;
                     }
                     break;
 
                 case Constants.DEBUG_RESETTIMING:
-                    temp += " - TIMING RESET";
+                    debugResp += " - TIMING RESET";
                     break;
 
                 case Constants.DEBUG_FLASHCOUNTS:
-                    temp += "FLASH:,";
-                    i = 9;
-                    byte tVal3;
-                    tVal3 = tempBytes[i];
+                    debugResp += "FLASH:,";
+                    debugIndex = 9;
+                    byte flashByte;
+                    flashByte = tempBytes[debugIndex];
 
-                    temp += tVal3.ToString(CultureInfo.InvariantCulture) + ",";
-                    i++;
-                    tVal3 = tempBytes[i];
-                    temp += tVal3.ToString(CultureInfo.InvariantCulture) + ",";
+                    debugResp += flashByte.ToString(CultureInfo.InvariantCulture) + ",";
+                    debugIndex++;
+                    flashByte = tempBytes[debugIndex];
+                    debugResp += flashByte.ToString(CultureInfo.InvariantCulture) + ",";
 
-                    i = 11;
+                    debugIndex = 11;
                     for (int j = 0; j < 10; j++)
                     {
-                        short tVal4;
-                        tVal4 = BitConverter.ToInt16(tempBytes, i);
-                        temp += tVal4.ToString(CultureInfo.InvariantCulture) + ",";
-                        i += 2;
+                        short flashValue;
+                        flashValue = BitConverter.ToInt16(tempBytes, debugIndex);
+                        debugResp += flashValue.ToString(CultureInfo.InvariantCulture) + ",";
+                        debugIndex += 2;
                     }
                     break;
 
                 default:
-                    temp += " - NONE";
+                    debugResp += " - NONE";
                     break;
             }
 
-            return temp;
+            return debugResp;
         }
 
         /// <summary>
@@ -912,11 +912,11 @@ namespace LW_Server
 		  private static bool TranslateFlashDateTime(byte[] MessageBytes, int StartByte, out string FlashDateString, out string FlashTimeString, out string FlashmsecString)
         {
             DateTime FlashTimeUTC;
-            ushort temp = BitConverter.ToUInt16(MessageBytes, StartByte + 6);
+            ushort milliseconds = BitConverter.ToUInt16(MessageBytes, StartByte + 6);
 
             try
             {
-                FlashTimeUTC = new DateTime(2000 + MessageBytes[StartByte + 5], MessageBytes[StartByte + 4], MessageBytes[StartByte + 3], MessageBytes[StartByte + 2], MessageBytes[StartByte + 1], MessageBytes[StartByte], temp, DateTimeKind.Local);
+                FlashTimeUTC = new DateTime(2000 + MessageBytes[StartByte + 5], MessageBytes[StartByte + 4], MessageBytes[StartByte + 3], MessageBytes[StartByte + 2], MessageBytes[StartByte + 1], MessageBytes[StartByte], milliseconds, DateTimeKind.Local);
             }
             catch (FormatException)
             {
@@ -952,11 +952,11 @@ namespace LW_Server
 		  private static bool TranslateSensorDateTime(byte[] MessageBytes, int StartByte, out string SensorDateString, out string SensorTimeString)
         {
             DateTime SensorTimeUTC;
-            ushort temp = BitConverter.ToUInt16(MessageBytes, StartByte + 6);
+            ushort milliseconds = BitConverter.ToUInt16(MessageBytes, StartByte + 6);
 
             try
             {
-                SensorTimeUTC = new DateTime((2000 + MessageBytes[StartByte + 5]), MessageBytes[StartByte + 4], MessageBytes[StartByte + 3], MessageBytes[StartByte + 2], MessageBytes[StartByte + 1], MessageBytes[StartByte], temp, DateTimeKind.Local);
+                SensorTimeUTC = new DateTime((2000 + MessageBytes[StartByte + 5]), MessageBytes[StartByte + 4], MessageBytes[StartByte + 3], MessageBytes[StartByte + 2], MessageBytes[StartByte + 1], MessageBytes[StartByte], milliseconds, DateTimeKind.Local);
             }
             catch (FormatException)
             {

@@ -795,12 +795,12 @@ namespace BTD200BinaryInterface
         // Translates the sferic time into a date/time string
         private static bool TranslateFlashDateTime(byte[] MessageBytes, int StartByte, out string FlashDateString, out string FlashTimeString, out string FlashmsecString)
         {
-            ushort USecs = BitConverter.ToUInt16(MessageBytes, StartByte + 6);
+            ushort milliseconds = BitConverter.ToUInt16(MessageBytes, StartByte + 6);
             DateTime FlashDate;
             try
             {
                 FlashDate = new DateTime(2000 + MessageBytes[StartByte + 5], MessageBytes[StartByte + 4], MessageBytes[StartByte + 3],
-                    MessageBytes[StartByte + 2], MessageBytes[StartByte + 1], MessageBytes[StartByte], USecs, DateTimeKind.Local);
+                    MessageBytes[StartByte + 2], MessageBytes[StartByte + 1], MessageBytes[StartByte], milliseconds, DateTimeKind.Local);
             }
             catch(FormatException e) {
                 FlashDateString = "2000-01-01";
@@ -826,12 +826,12 @@ namespace BTD200BinaryInterface
         // Translates the sensor time into a date/time string
         private static bool TranslateSensorDateTime(byte[] MessageBytes, int StartByte, out string SensorDateString, out string SensorTimeString)
         {
-            ushort USecs = BitConverter.ToUInt16(MessageBytes, StartByte + 6);
+            ushort milliseconds = BitConverter.ToUInt16(MessageBytes, StartByte + 6);
             DateTime SensorDate;
             try
             {
                 SensorDate = new DateTime(2000 + MessageBytes[StartByte + 5], MessageBytes[StartByte + 4], MessageBytes[StartByte + 3],
-                    MessageBytes[StartByte + 2], MessageBytes[StartByte + 1], MessageBytes[StartByte], USecs, DateTimeKind.Local);
+                    MessageBytes[StartByte + 2], MessageBytes[StartByte + 1], MessageBytes[StartByte], milliseconds, DateTimeKind.Local);
             }
             catch (FormatException e)
             {
