@@ -34,26 +34,32 @@ namespace BRATEVEL.BTD200_Common
         public void Close()
         {
             WriteMessage("Stopping Capture");
-            if (TW != null)
+            lock (this)
             {
-                TW.Close();
-                TW = null;
+                if (TW != null)
+                {
+                    TW.Close();
+                    TW = null;
+                }
             }
         }
 
         public void Write(long PacketStart, string Message)
         {
-            if (TW != null)
+            lock (this)
             {
-                TW.WriteLine(DateTime.UtcNow.ToString("u", CultureInfo.InvariantCulture) +
-                             ", Packet Start hex, " + PacketStart.ToString("x", CultureInfo.InvariantCulture) + ", " +
-                             Message);
+                if (TW != null)
+                {
+                    TW.WriteLine(DateTime.UtcNow.ToString("u", CultureInfo.InvariantCulture) +
+                                 ", Packet Start hex, " + PacketStart.ToString("x", CultureInfo.InvariantCulture) + ", " +
+                                 Message);
 
-                TW.Flush();
-            }
-            else
-            {
-                if (Environment.UserInteractive) Console.WriteLine("Logfile handle null!");
+                    TW.Flush();
+                }
+                else
+                {
+                    if (Environment.UserInteractive) Console.WriteLine("Logfile handle null!");
+                }
             }
         }
 

@@ -39,10 +39,13 @@ namespace BRATEVEL.BTD.Common
         public void Close()
         {
             WriteLine("Logging Stopped");
-            if (TW != null)
+            lock (this)
             {
-                TW.Close();
-                TW = null;
+                if (TW != null)
+                {
+                    TW.Close();
+                    TW = null;
+                }
             }
         }
 
