@@ -572,7 +572,7 @@ namespace UICS_Server_Service
 
             byte[] sendbuf = Encoding.ASCII.GetBytes("BTD-200," + localIPAdd);
 
-            UdpClient udpClient = new UdpClient();
+            using UdpClient udpClient = new UdpClient();
             udpClient.EnableBroadcast = true;
             udpClient.Send(sendbuf, sendbuf.Length, new IPEndPoint(System.Net.IPAddress.Broadcast, 8888));
         }

@@ -1219,7 +1219,7 @@ namespace LW_Server
             if (_legacyIpAd != null)
             {
                 string localAdd = _legacyIpAd.ToString();
-                UdpClient udpClient = new UdpClient();
+                using UdpClient udpClient = new UdpClient();
                 byte[] msg = HandleClient.NetMessageEncode("BTD-200," + localAdd);
                 udpClient.EnableBroadcast = true;
                 udpClient.Send(msg, msg.Length, new IPEndPoint(IPAddress.Broadcast, networkSettings.BroadcastPort));
@@ -1300,7 +1300,7 @@ namespace LW_Server
                                 IPAddress subnetBroadcastAddress = BroadcastAddress(adapterAddress.Address, IPTools.GetPrefixLength(adapterAddress));
                                 try
                                 {
-                                    UdpClient udpClient = new UdpClient();
+                                    using UdpClient udpClient = new UdpClient();
                                     udpClient.EnableBroadcast = true;
                                     udpClient.Send(msg, msg.Length, new IPEndPoint(subnetBroadcastAddress, subnet.BroadcastPort));
                                 }
