@@ -140,7 +140,7 @@ namespace BRATEVEL.Common
             }
             else
             {
-                Retval = new System.Text.ASCIIEncoding().GetString(Buff, 0, Len);
+                Retval = System.Text.Encoding.Default.GetString(Buff, 0, Len);
             }
             return Retval;
         }
