@@ -67,7 +67,7 @@ namespace BRATEVEL.BTD200_Common
                     {
                         OldFrame = CurFrame;
                         CurFrame = new byte[OldFrame.Length - 1];
-                        Loc = random.Next(0, OldFrame.Length - 1);
+                        Loc = random.Next(0, OldFrame.Length);
                         int j;
                         for (j = 0; j < Loc; j++)
                             CurFrame[j] = OldFrame[j];

@@ -80,7 +80,7 @@ namespace BRATEVEL.BTD.Common
                         CurFrame = FrameToCorrupt;
                         FrameToCorrupt = new byte[CurFrame.Length - 1];
 
-                        Temp = randomFrameLoc.Next(0, CurFrame.Length - 1);
+                        Temp = randomFrameLoc.Next(0, CurFrame.Length);
                         for (i = 0; i < Temp; i++)
                         {
                             FrameToCorrupt[i] = CurFrame[i];
