@@ -58,11 +58,13 @@ namespace BTD200BinaryInterface
                 else
                 {
                     if (NUnusedBytes > 0 && UnusedBytes[NUnusedBytes - 1] == 0xFF && 
-                        Offset < DispBytes.Length && DispBytes[Offset] == 0xFF)
+                        (Offset >= DispBytes.Length || DispBytes[Offset] == 0xFF))
                     {
                         totalBytes += NUnusedBytes - 1;
                         UnusedBytes[0] = UnusedBytes[NUnusedBytes - 1];
                         NUnusedBytes = 1;
+                        if (Offset >= DispBytes.Length)
+                            return false;   // no more data yet - the next data may hold the second sync byte
                     }
                     else
                     {

@@ -56,14 +56,19 @@ namespace BRATEVEL.BTD.Protocol
                 }
                 else
                 {
-                    if (NUnusedBytes > 0 && UnusedBytes[NUnusedBytes-1] == 0xff && Offset < DispBytes.Length &&
-                            DispBytes[Offset] == 0xff)
+                    if (NUnusedBytes > 0 && UnusedBytes[NUnusedBytes-1] == 0xff && (Offset >= DispBytes.Length ||
+                            DispBytes[Offset] == 0xff))
                     {
                         // only unused byte is the sync byte - save it
                         totalBytes          = totalBytes + NUnusedBytes - 1;
 
                         UnusedBytes[0]      = UnusedBytes[NUnusedBytes-1];
                         NUnusedBytes        = 1;
+
+                        if (Offset >= DispBytes.Length)
+                        {
+                            return false;   // no more data yet - the next data may hold the second sync byte
+                        }
                     }
                     else
                     {
