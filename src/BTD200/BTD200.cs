@@ -362,6 +362,10 @@ namespace UICS_Server_Service
                             clientSocket.Close();
                         }
                     }
+                    else
+                    {
+                        clientSocket.Close();
+                    }
                 }
             }
 
@@ -470,6 +474,7 @@ namespace UICS_Server_Service
         {
             Broadcast("Disconnect$");
             SerialComs.Shutdown();
+            timer.Stop();
         }
 
         private void Timer_Tick(object sender, ElapsedEventArgs e)

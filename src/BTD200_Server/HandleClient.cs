@@ -70,7 +70,7 @@ namespace UICS_Server_Service
                         continue;
                     }
 
-                    string dataFromClient = System.Text.Encoding.ASCII.GetString(bytesFrom);
+                    string dataFromClient = System.Text.Encoding.ASCII.GetString(bytesFrom, 0, requestCount);
                     dataFromClient = dataFromClient.Substring(0, dataFromClient.IndexOf("$"));
 
 
